@@ -16,4 +16,8 @@ public static class Extensions
         }
         return e;
     }
+    public static string ToHMSString(this TimeSpan t)
+    {
+        return ((int)t.TotalHours).ToString("00") + ":" + t.Minutes.ToString("00") + ":" + t.Seconds.ToString("00");
+    }
 }

@@ -50,6 +50,29 @@ public class FileMetadata
         }
 
         /// <summary>
+        /// Creates file metadata from the text of a build.meta line (see ToString)
+        /// </summary>
+        public FileMetadata(string relativePath, string type, string year, string month, string day, string hour, string minute, string second, string timezone, string checksum, string bytes)
+            : this(relativePath, TypeFromText(type), int.Parse(year), int.Parse(month), int.Parse(day), int.Parse(hour), int.Parse(minute), int.Parse(second), TimezoneFromText(timezone), ChecksumFromText(checksum), long.Parse(bytes))
+        {
+        }
+
+        /// <summary>
+        /// Creates file metadata from the text of a build.meta line, without a date
+        /// </summary>
+        public FileMetadata(string relativePath, string type, string checksum, string bytes)
+            : this(relativePath, TypeFromText(type), ChecksumFromText(checksum), long.Parse(bytes))
+        {
+        }
+
+        static char TypeFromText(string type) => string.IsNullOrEmpty(type) ? '\0' : type[0];
+
+        static string ChecksumFromText(string checksum) => string.IsNullOrEmpty(checksum) ? null : checksum;
+
+        // "+0200", "-0430"
+        static TimeSpan TimezoneFromText(string timezone) => new TimeSpan(int.Parse(timezone.Substring(1, 2)), int.Parse(timezone.Substring(3, 2)), 0) * (timezone[0] == '-' ? -1 : 1);
+
+        /// <summary>
         /// Creates file metadata from values, without a date
         /// </summary>
         /// <param name="checksum"></param>

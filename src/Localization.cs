@@ -3,8 +3,8 @@ using UnityEngine;
 
 public class Localization : MonoBehaviour
 {
-    public static List<string> languages;
-    public static List<SystemLanguage> systemLanguages;
+    public static List<string> languages = Translations.Generic.Instance.languages;
+    public static List<SystemLanguage> systemLanguages = languages.ConvertAll(l => System.Enum.Parse<SystemLanguage>(new System.Globalization.CultureInfo(l).EnglishName));
 
     static string _language = "";
     public static string language

@@ -511,8 +511,8 @@ public class OnlineDataRetriever
 
             OnlineDataGame odg = new OnlineDataGame();
 
-            odg.trailerID = csvReader.SafeParse<string>("trailerID", version, "", false);
-            odg.trailerListID = csvReader.SafeParse<string>("trailerListID", version, "", false);
+            odg.trailerID = csvReader.SafeParse("trailerID", version, "", false);
+            odg.trailerListID = csvReader.SafeParse("trailerListID", version, "", false);
 
             StartCoroutine(GetTrailerThumb(odg.trailerID, spr =>
             {
@@ -536,9 +536,9 @@ public class OnlineDataRetriever
 
                 bool.TryParse(csvReader.SafeParse("encrypted" + idBase, version, "False", true), out game.encrypted);
 
-                game.versionIcon = csvReader.SafeParse<string>("versionIcon" + idBase, version, "", false).Trim();
+                game.versionIcon = csvReader.SafeParse("versionIcon" + idBase, version, "", false).Trim();
 
-                game.versionLogo = csvReader.SafeParse<string>("versionLogo" + idBase, version, "", false).Trim();
+                game.versionLogo = csvReader.SafeParse("versionLogo" + idBase, version, "", false).Trim();
 
 
 

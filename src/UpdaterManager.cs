@@ -323,7 +323,7 @@ public class UpdaterManager : MonoBehaviour
             return;
         }
 
-        if (WindowManager.commandLineSettings.game != Game.Null && WindowManager.commandLineSettings.game != Game.Nothing)
+        if (WindowManager.commandLineSettings.game != Game.Nothing)
         {
             SwitchTo(WindowManager.commandLineSettings.game.ToString());
             gameSwitchTabs.RefreshButtonsAppearence(WindowManager.commandLineSettings.game.ToString());
@@ -1794,7 +1794,6 @@ public class UpdaterManager : MonoBehaviour
         }
         try
         {
-            Directory.GetAccessControl(path);
             using (File.Create(Path.Combine(path, Path.GetRandomFileName()), 1, FileOptions.DeleteOnClose)) { }
             return true;
         }

@@ -575,7 +575,7 @@ public class WindowManager: MonoBehaviour
 				downloading++;
 				totalPercentage += (ulong)u.downloadPercentage;
 			}
-			else if(u.updateMode == UpdaterManager.UpdateMode.Optimized && u.state == UpdaterManager.State.Downloading)
+			else if(u.updateMode == UpdaterManager.UpdateMode.Files && u.state == UpdaterManager.State.Downloading)
 			{
 				if(PopupsManager.Dialog.isActive && u.downloadPercentage == 0f)
 					state = TaskbarProgressBarState.Paused;

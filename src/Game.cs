@@ -1,0 +1,9 @@
+/// <summary>
+/// The games the launcher handles; Nothing stands for the launcher itself
+/// </summary>
+public enum Game
+{
+    Nothing,
+    IFSCL,
+    LyokoConquerors
+}
