@@ -105,14 +105,15 @@ public static class LauncherScene
 
         GameObject options = Child(games, "Options");
         OptionsCarrousel carrousel = options.AddComponent<OptionsCarrousel>();
-        NewButton(options, "InstallButton", "", updater.StateDownloading);
-        NewButton(options, "UpdateButton", "", updater.StateDownloading);
-        NewButton(options, "RepairButton", "", updater.StateDownloadingFromRepair);
-        NewButton(options, "CleanUpdateButton", "", updater.StateDownloadingFromRepair);
-        NewButton(options, "ReinstallButton", "", updater.StateDownloading);
-        NewButton(options, "UninstallButton", "", updater.Uninstall);
-        NewButton(options, "PauseButton", "", updater.TogglePause);
-        NewButton(options, "CancelButton", "", updater.Cancel);
+        // Shown by the carrousel (which finds them by these names) once the state allows them
+        NewButton(options, "InstallButton", "", updater.StateDownloading).gameObject.SetActive(false);
+        NewButton(options, "UpdateButton", "", updater.StateDownloading).gameObject.SetActive(false);
+        NewButton(options, "RepairButton", "", updater.StateDownloadingFromRepair).gameObject.SetActive(false);
+        NewButton(options, "CleanUpdateButton", "", updater.StateDownloadingFromRepair).gameObject.SetActive(false);
+        NewButton(options, "ReinstallButton", "", updater.StateDownloading).gameObject.SetActive(false);
+        NewButton(options, "UninstallButton", "", updater.Uninstall).gameObject.SetActive(false);
+        NewButton(options, "PauseButton", "", updater.TogglePause).gameObject.SetActive(false);
+        NewButton(options, "CancelButton", "", updater.Cancel).gameObject.SetActive(false);
         carrousel.Previous = NewButton(options, "Previous", "<", carrousel.ShowPrev);
         carrousel.Next = NewButton(options, "Next", ">", carrousel.ShowNext);
         updater.optionsCarrousel = carrousel;

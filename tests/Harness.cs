@@ -23,6 +23,7 @@ public class Harness : IDisposable
     public readonly string dir = Path.Combine(Path.GetTempPath(), "rentavex-test-" + Guid.NewGuid().ToString("N"));
     public readonly Dictionary<string, byte[]> served = new Dictionary<string, byte[]>();
     public readonly List<string> requests = new List<string>();
+    public readonly Dictionary<string, int> delays = new Dictionary<string, int>();
     public readonly StringWriter output = new StringWriter();
     public string url;
     readonly HttpListener listener = new HttpListener();
@@ -81,23 +82,38 @@ public class Harness : IDisposable
         {
             HttpListenerContext c;
             try { c = listener.GetContext(); } catch { return; }
-            string path = c.Request.Url.AbsolutePath;
-            lock (requests) requests.Add(path);
-            byte[] body;
-            lock (served) served.TryGetValue(path, out body);
-            c.Response.StatusCode = body == null ? 404 : 200;
-            if (body != null)
-            {
-                c.Response.ContentLength64 = body.Length;
-                if (c.Request.HttpMethod != "HEAD") c.Response.OutputStream.Write(body, 0, body.Length);
-            }
-            try { c.Response.Close(); } catch { }
+            ThreadPool.QueueUserWorkItem(_ => Answer(c));
         }
+    }
+
+    void Answer(HttpListenerContext c)
+    {
+        string path = c.Request.Url.AbsolutePath;
+        byte[] body;
+        int delay;
+        lock (served)
+        {
+            requests.Add(c.Request.HttpMethod + " " + path);
+            served.TryGetValue(path, out body);
+            delays.TryGetValue(path, out delay);
+        }
+        try
+        {
+            c.Response.StatusCode = body == null ? 404 : 200;
+            if (body != null) c.Response.ContentLength64 = body.Length;
+            if (body != null && c.Request.HttpMethod != "HEAD")
+            {
+                Thread.Sleep(delay);
+                c.Response.OutputStream.Write(body, 0, body.Length);
+            }
+            c.Response.Close();
+        }
+        catch (Exception) { }
     }
 
     public void Serve(string path, string text) => Serve(path, Encoding.UTF8.GetBytes(text));
     public void Serve(string path, byte[] body) { lock (served) served[path] = body; }
-    public int Requested(string path) { lock (requests) return requests.Count(r => r == path); }
+    public int Requested(string request) { lock (served) return requests.Count(r => r == request); }
 
     /// <summary>The mode sheet ("0" normal) and a versions sheet for the launcher and both games (cells empty: not served).</summary>
     public void ServeSheets(string mode = "0", string rentavex = "1.4.2.17", string ifscl = "", string lc = "", string ifsclURL = "", string lcURL = "", string earliest = "1.0.0.0", string unsupported = "", string trailerList = "")
@@ -143,6 +159,36 @@ public class Harness : IDisposable
     public string Screen() => HostConsole.Show();
     public bool Active(string name) => HostConsole.Find(name) != null;
     public string Tail() => string.Join("\n", output.ToString().Split('\n').TakeLast(40));
+
+    /// <summary>Serves a files build under the prefix: its files and the build.meta the launcher's TreeFile writes for them.</summary>
+    public void ServeFilesBuild(string prefix, params (string name, string content)[] files)
+    {
+        string folder = Path.Combine(dir, "builds" + prefix.Replace('/', '_'));
+        foreach ((string name, string content) in files)
+        {
+            Directory.CreateDirectory(Path.GetDirectoryName(Path.Combine(folder, name)));
+            File.WriteAllText(Path.Combine(folder, name), content);
+            Serve(prefix + name, content);
+        }
+        Serve(prefix + "build.meta", new TreeFile(new DirectoryInfo(folder)).ToString());
+    }
+
+    /// <summary>An installed game as getVersion would find it with Decrypt's keys: its folder, the saLoc folder and the exe.</summary>
+    public void Install(string game, string exe, string script = "#!/bin/sh\n")
+    {
+        Directory.CreateDirectory(Path.Combine(GamePath(game), exe));
+        File.WriteAllText(Path.Combine(GamePath(game), exe + ".exe"), script);
+        File.SetUnixFileMode(Path.Combine(GamePath(game), exe + ".exe"), (UnixFileMode)0x1ED);
+    }
+
+    /// <summary>Sets the installed version as getVersion would read it with a key, once the online data is there.</summary>
+    public void InstalledVersion(string version)
+    {
+        Until(() => Updater.checkDone, what: "online data for the game");
+        Frames(5);
+        Updater.currentVersion = Version.CreateFromFullNumber(version);
+        Updater.SetStateWithOnlineData();
+    }
 
     public static byte[] Zip(params (string name, string content)[] files)
     {

@@ -98,7 +98,7 @@ namespace UnityEngine
         static Dictionary<string, object> prefs;
         static string loadedFrom;
 
-        static string path => Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "unity3d", Application.companyName, Application.productName, "prefs.json");
+        static string path => Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData, Environment.SpecialFolderOption.DoNotVerify), "unity3d", Application.companyName, Application.productName, "prefs.json");
 
         static Dictionary<string, object> data
         {
