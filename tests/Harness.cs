@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.IO;
 using System.IO.Compression;
 using System.Linq;
@@ -188,6 +189,33 @@ public class Harness : IDisposable
         Frames(5);
         Updater.currentVersion = Version.CreateFromFullNumber(version);
         Updater.SetStateWithOnlineData();
+    }
+
+    /// <summary>Runs the start program as a process with these launch parameters and typed commands; its output.</summary>
+    public string RunLauncher(string args, string input)
+    {
+        string bin = Path.Combine(dir, "launcher");
+        foreach (string f in Directory.GetFiles(AppContext.BaseDirectory, "*", SearchOption.AllDirectories).Where(f => !f.Contains("unity3d")))
+        {
+            string to = Path.Combine(bin, Path.GetRelativePath(AppContext.BaseDirectory, f));
+            Directory.CreateDirectory(Path.GetDirectoryName(to));
+            File.Copy(f, to);
+        }
+        ProcessStartInfo start = new ProcessStartInfo("dotnet", Path.Combine(bin, "Launcher.dll") + " " + args)
+        {
+            RedirectStandardInput = true,
+            RedirectStandardOutput = true,
+            UseShellExecute = false
+        };
+        start.Environment["RENTAVEX_SHEETS_URL"] = url + "/d/";
+        start.Environment["XDG_CONFIG_HOME"] = Path.Combine(dir, "config");
+        start.Environment["HOME"] = dir;
+        using Process p = Process.Start(start);
+        p.StandardInput.Write(input);
+        p.StandardInput.Close();
+        string output = p.StandardOutput.ReadToEnd();
+        Assert.True(p.WaitForExit(60000), "the launcher did not end");
+        return output;
     }
 
     public static byte[] Zip(params (string name, string content)[] files)

@@ -154,8 +154,8 @@ public class JobTests
         using Harness h = new Harness();
         InstallFilesBuildThenOfferUpdate(h);
         h.Click("UpdateButton");
-        h.Until(() => File.ReadAllText(Path.Combine(h.GamePath("LyokoConquerors"), "LC", "level.bin")) == "level v2", what: "build 2");
         h.Until(() => h.Updater.canClose == 0, what: "end of the update");
+        Assert.Equal("level v2", File.ReadAllText(Path.Combine(h.GamePath("LyokoConquerors"), "LC", "level.bin")));
         Assert.False(File.Exists(Path.Combine(h.GamePath("LyokoConquerors"), "LC", "removed.bin")));
         Assert.Equal(0, h.Requested("GET /lc2/LC.exe"));
         Assert.Contains("level.bin", File.ReadAllText(Path.Combine(h.GamePath("LyokoConquerors"), "build.meta")));
@@ -244,5 +244,232 @@ public class JobTests
         Assert.True(h.Active("UpdateButton"));
         h.Click("Next");
         Assert.True(h.Active("UninstallButton"));
+    }
+
+    [Fact]
+    public void Job01_StartWithLaunchParameters()
+    {
+        using Harness h = new Harness();
+        h.ServeSheets(ifscl: "3.6.1.0", lc: "1.0.0.0", ifsclURL: h.url + "/ifscl.zip", lcURL: h.url + "/lc.zip");
+        h.Serve("/lc.zip", Harness.Zip(("LC.exe", "game")));
+        string output = h.RunLauncher("-g=LyokoConquerors --auto-dl", "wait 3\nshow\n");
+        Assert.Contains("Launch parameter: game: LyokoConquerors", output);
+        Assert.Contains("user32: window at 553,305 size 815x470", output);
+        Assert.Contains("Title: \"Rentavex Launcher v.1.4.2\"", output);
+        Assert.Contains("LyokoConquerors: image tab", output);
+        Assert.Equal(1, h.Requested("GET /lc.zip"));
+    }
+
+    [Fact]
+    public void Job13_Dialogs()
+    {
+        using Harness h = new Harness();
+        h.ServeSheets();
+        h.Start();
+        h.Frames(2);
+        bool done = false;
+        UnityEngine.Events.UnityAction action = () => done = true;
+        OptionButton extra = new OptionButton("tryAgain", DialogPopup.green, null);
+        (DialogPopup.Type type, string info, string[] buttons)[] dialogs =
+        {
+            (DialogPopup.Type.QuitDownload, "", new[] { "quit", "cancel" }),
+            (DialogPopup.Type.Uninstall, "", new[] { "uninstall", "cancel" }),
+            (DialogPopup.Type.CancelDownload, "", new[] { "yes", "no" }),
+            (DialogPopup.Type.InstallFinish, "", new[] { "cancel" }),
+            (DialogPopup.Type.UninstallFinish, "", new[] { "cancel" }),
+            (DialogPopup.Type.WaitCloseGame, "", new[] { "cancel" }),
+            (DialogPopup.Type.NoWritePerms, "", new[] { "cancel" }),
+            (DialogPopup.Type.NoWritePermsRelaunch, "", new[] { "noWritePermsLaunchAdmin", "cancel" }),
+            (DialogPopup.Type.NoFreeSpaceInstall, "10\n5\n5\nDisk", new[] { "tryAgain" }),
+            (DialogPopup.Type.Info, "downloadIncomplete", new[] { "ok" }),
+            (DialogPopup.Type.CrashedInstall, "", new[] { "tryAgain" }),
+        };
+        foreach ((DialogPopup.Type type, string info, string[] buttons) in dialogs)
+        {
+            PopupsManager.Dialog.Show(type, info, action, extra);
+            Assert.True(PopupsManager.Dialog.title.gameObject.activeSelf || type == DialogPopup.Type.WaitCloseGame || type == DialogPopup.Type.Info, type + " has no title");
+            Assert.NotEqual("", PopupsManager.Dialog.descr.text);
+            Assert.DoesNotContain("NOTFOUND", h.Screen());
+            foreach (string b in buttons) Assert.True(h.Active(b), type + " has no button " + b);
+            if (info.EndsWith("Disk")) Assert.Contains("Disk", PopupsManager.Dialog.descr.text);
+            PopupsManager.Dialog.Cancel();
+        }
+
+        PopupsManager.Dialog.Show(DialogPopup.Type.Uninstall, action);
+        h.Key("Enter");
+        Assert.True(done);
+        Assert.False(PopupsManager.AnyPopupOpen());
+        PopupsManager.Dialog.Show(DialogPopup.Type.WaitCloseGame, "");
+        h.Key("Escape");
+        Assert.True(h.Active("Dialog"));
+        PopupsManager.Dialog.Show(DialogPopup.Type.Info, "downloadIncomplete");
+        h.Key("Escape");
+        Assert.False(h.Active("Dialog"));
+    }
+
+    [Fact]
+    public void Job14_Languages()
+    {
+        using Harness h = new Harness();
+        h.ServeSheets(ifscl: "3.6.1.0", ifsclURL: h.url + "/ifscl.zip");
+        h.Start();
+        h.Until(() => h.Active("InstallButton"), what: "install button");
+        Assert.Contains("\"Install\"", h.Screen());
+        h.Click("LanguagesButton");
+        h.Click("fr");
+        Assert.False(h.Active("Languages"));
+        Assert.Equal("fr", PlayerPrefs.GetString("Language"));
+        Assert.Contains("\"" + Localization.getUpdaterManager("install", "fr") + "\"", h.Screen());
+        Assert.Contains(Localization.getGeneric("IFSCL_uninst_descr", "fr").Substring(0, 20), h.Screen());
+    }
+
+    [Fact]
+    public void Job15_DiscordRichPresence()
+    {
+        using Harness h = new Harness();
+        string fake = Path.Combine(h.dir, "Discord");
+        File.Copy("/bin/sleep", fake);
+        using Process discord = Process.Start(fake, "30");
+        try
+        {
+            h.ServeSheets(ifscl: "3.6.1.0", ifsclURL: h.url + "/ifscl.zip");
+            h.Serve("/ifscl.zip", Harness.Zip(("IFSCL.exe", "game")));
+            h.Start();
+            h.Until(() => h.Active("InstallButton"), what: "install button");
+            h.Click("InstallButton");
+            h.Frames(3);
+            Assert.Contains("IFSCL 3.6.1", DiscordRichPresence.instance.description);
+            Assert.Contains("%", DiscordRichPresence.instance.smallPicInfo);
+            h.Until(() => h.Tail().Contains("Discord: activity \"" + DiscordRichPresence.instance.description), what: "activity sent");
+
+            DiscordRichPresence.instance.showRichPresence = false;
+            Assert.False(DiscordRichPresence.instance.displayDownloads || DiscordRichPresence.instance.displayDownloadInfo);
+            Assert.Equal((0, 0), (PlayerPrefs.GetInt("DRPC_show"), PlayerPrefs.GetInt("DRPC_dispDown")));
+        }
+        finally
+        {
+            discord.Kill();
+        }
+    }
+
+    [Fact]
+    public void Job16_LogSavedAndCopiedByKeySequences()
+    {
+        using Harness h = new Harness();
+        h.ServeSheets();
+        h.Start();
+        h.Frames(2);
+        foreach (string k in "UpArrow UpArrow DownArrow DownArrow LeftArrow RightArrow LeftArrow RightArrow B A".Split(' ')) h.Key(k);
+        Assert.Contains("Launcher resolution set to: 815x470", File.ReadAllText(Path.Combine(h.dir, "RentavexLog.html")));
+        Assert.Contains("LOG SAVED", h.Screen());
+        foreach (string k in "LeftArrow LeftArrow RightArrow RightArrow UpArrow DownArrow UpArrow DownArrow A B".Split(' ')) h.Key(k);
+        Assert.Contains("Launcher resolution set to: 815x470", GUIUtility.systemCopyBuffer);
+        Assert.Contains("LOG COPIED", h.Screen());
+    }
+
+    [Fact]
+    public void Job17_RefreshFetchesTheSheetsAgain()
+    {
+        using Harness h = new Harness();
+        h.ServeSheets();
+        h.Start();
+        h.Until(() => h.Updater.checkDone, what: "online data");
+        Assert.Equal(1, h.Requested("GET " + Harness.versionsPath));
+        h.Key("F5");
+        h.Until(() => h.Requested("GET " + Harness.versionsPath) == 2, what: "second fetch");
+    }
+
+    [Fact]
+    public void Job18_TaskbarProgress()
+    {
+        using Harness h = new Harness();
+        h.ServeSheets(ifscl: "3.6.1.0", ifsclURL: h.url + "/ifscl.zip");
+        h.Serve("/ifscl.zip", "not a zip, but it takes a while");
+        h.delays["/ifscl.zip"] = 1500;
+        h.Start();
+        h.Until(() => h.Active("InstallButton"), what: "install button");
+        Assert.Equal(TaskbarProgressBarState.NoProgress, WindowIconTools.ProgressState);
+        h.Click("InstallButton");
+        h.Frames(2);
+        Assert.Equal((TaskbarProgressBarState.Normal, 5UL, 100UL), (WindowIconTools.ProgressState, WindowIconTools.ProgressCurrent, WindowIconTools.ProgressMax));
+        Assert.Equal("IFSCL", WindowIconTools.OverlayText);
+        h.Until(() => h.Updater.state == UpdaterManager.State.Error, what: "error");
+        Assert.Equal(TaskbarProgressBarState.Error, WindowIconTools.ProgressState);
+    }
+
+    [Fact]
+    public void Job19_CloseMinimizeAndDrag()
+    {
+        using Harness h = new Harness();
+        h.ServeSheets(ifscl: "3.6.1.0", ifsclURL: h.url + "/ifscl.zip");
+        h.Serve("/ifscl.zip", Harness.Zip(("IFSCL.exe", "game")));
+        h.Start();
+        h.Until(() => h.Active("InstallButton"), what: "install button");
+        h.Click("InstallButton");
+        h.Click("CloseButton");
+        Assert.False(Application.isQuitting);
+        Assert.Contains(Localization.getPopup("quitDownloadingMSG"), h.Screen());
+        h.Click("quit");
+        Assert.True(Application.isQuitting);
+
+        string output = h.RunLauncher("", "wait 1\nclick MinimizeButton\nmouse 100 100\nsend Managers InitDrag\nmouse 300 200\nsend Managers DragWindow\n");
+        Assert.Contains("user32: window minimized", output);
+        Assert.Contains("user32: window at 653,255 size 815x470", output);
+    }
+
+    [Fact]
+    public void Job20_CustomBuild()
+    {
+        using Harness h = new Harness();
+        h.ServeSheets(ifscl: "3.6.1.0", ifsclURL: h.url + "/ifscl.zip");
+        h.Serve("/custom.zip", Harness.Zip(("IFSCL.exe", "custom game")));
+        h.Start();
+        h.Until(() => h.Updater.checkDone, what: "online data");
+        h.Key("LeftCtrl", "LeftAlt", "C");
+        Assert.True(h.Active("Settings"));
+        HostConsole.Execute("type CustomBuildUrl " + h.url + "/custom.zip");
+        h.Click("CustomBuildConfirm");
+        Assert.Equal(Version.Custom, h.Updater.onlineData.curVerNum);
+        h.Until(() => File.Exists(Path.Combine(h.GamePath("IFSCL"), "IFSCL.exe")) && !h.Updater.installationLaunched, what: "custom build installed");
+        Assert.Equal("custom game", File.ReadAllText(Path.Combine(h.GamePath("IFSCL"), "IFSCL.exe")));
+    }
+
+    [Fact]
+    public void Job21_About()
+    {
+        using Harness h = new Harness();
+        h.ServeSheets();
+        h.Start();
+        h.Frames(2);
+        h.Click("AboutButton");
+        Assert.Contains("Rentavex Launcher 1.4.2</b></u>\\n[ build 17 ]", h.Screen());
+        Assert.Contains("DialogDescription: \"" + Localization.getPopup("about_content").Split('\n')[0], h.Screen());
+    }
+
+    [Fact]
+    public void Job22_Trailer()
+    {
+        using Harness h = new Harness();
+        h.ServeSheets(ifscl: "3.6.1.0", ifsclURL: h.url + "/ifscl.zip", trailerList: "PLtrailer");
+        h.Start();
+        h.Until(() => h.Updater.checkDone, what: "online data");
+        Assert.False(h.Active("TrailerButton"));
+        OnlineDataGame odg = OnlineData.Get(Game.IFSCL);
+        odg.trailerPic = Sprite.Create(new Texture2D(320, 180) { name = "thumbnail" }, new Rect(0, 0, 320, 180), Vector2.zero);
+        odg.onDataUpdate.Invoke("trailerPic");
+        Assert.Contains("TrailerButton: image thumbnail", h.Screen());
+        h.Click("TrailerButton");
+        Assert.Contains("Application.OpenURL: https://www.youtube.com/playlist?list=PLtrailer", h.Tail());
+    }
+
+    [Fact]
+    public void Job24_ChannelTipAndTagRemoved()
+    {
+        using Harness h = new Harness();
+        h.ServeSheets();
+        h.Start();
+        Assert.True(h.Active("ChannelTip"));
+        h.Frames(1);
+        Assert.False(h.Active("ChannelTip") || h.Active("ChannelTag"));
     }
 }
