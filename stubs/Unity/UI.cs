@@ -105,10 +105,12 @@ namespace UnityEngine.UI
 
         public ButtonClickedEvent onClick { get; set; } = new ButtonClickedEvent();
 
-        // A click from the event system: nothing when inactive or not interactable
+        // A click from the event system: nothing when inactive or not interactable; an exception is logged
         public void OnPointerClick()
         {
-            if (isActiveAndEnabled && IsInteractable()) onClick.Invoke();
+            if (!isActiveAndEnabled || !IsInteractable()) return;
+            try { onClick.Invoke(); }
+            catch (System.Exception e) { Debug.LogException(e); }
         }
     }
 
