@@ -131,6 +131,15 @@ public class Harness : IDisposable
         Serve("/icon.png", Convert.FromBase64String("iVBORw0KGgoAAAANSUhEUgAAAAIAAAADCAYAAAC56t6BAAAAEElEQVR4nGNgQAL/GRgYGAAOAAEAHMGwhQAAAABJRU5ErkJggg=="));
     }
 
+    /// <summary>Offers IFSCL 3.6.1.0 as this zip build, starts the launcher and waits for its Install button.</summary>
+    public void StartWithIFSCLOffered(byte[] zip)
+    {
+        ServeSheets(ifscl: "3.6.1.0", ifsclURL: url + "/ifscl.zip");
+        Serve("/ifscl.zip", zip);
+        Start();
+        Until(() => Active("InstallButton"), what: "install button");
+    }
+
     public GameObject Start()
     {
         GameObject root = LauncherScene.Build();

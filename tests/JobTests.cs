@@ -74,10 +74,7 @@ public class JobTests
     public void Job04_SwitchGame()
     {
         using Harness h = new Harness();
-        h.ServeSheets(ifscl: "3.6.1.0", ifsclURL: h.url + "/ifscl.zip");
-        h.Serve("/ifscl.zip", Harness.Zip(("IFSCL.exe", "game")));
-        h.Start();
-        h.Frames(2);
+        h.StartWithIFSCLOffered(Harness.Zip(("IFSCL.exe", "game")));
         h.Click("LyokoConquerors");
         Assert.Equal(Game.LyokoConquerors, h.Updater.game);
         Assert.Equal("LyokoConquerors", PlayerPrefs.GetString("LastActiveGame"));
@@ -96,10 +93,7 @@ public class JobTests
     public void Job05_InstallZipBuild()
     {
         using Harness h = new Harness();
-        h.ServeSheets(ifscl: "3.6.1.0", ifsclURL: h.url + "/ifscl.zip");
-        h.Serve("/ifscl.zip", Harness.Zip(("IFSCL.exe", "game"), ("IFSCL/data.bin", "data"), ("Old/obsolete.bin", "old"), ("FilesToRemoveOnPatch.txt", "Old/obsolete.bin\n")));
-        h.Start();
-        h.Until(() => h.Active("InstallButton"), what: "install button");
+        h.StartWithIFSCLOffered(Harness.Zip(("IFSCL.exe", "game"), ("IFSCL/data.bin", "data"), ("Old/obsolete.bin", "old"), ("FilesToRemoveOnPatch.txt", "Old/obsolete.bin\n")));
         h.Click("InstallButton");
         h.Until(() => File.Exists(Path.Combine(h.GamePath("IFSCL"), "IFSCL.exe")) && !h.Updater.installationLaunched, what: "installation");
         Assert.Equal("data", File.ReadAllText(Path.Combine(h.GamePath("IFSCL"), "IFSCL", "data.bin")));
@@ -114,10 +108,7 @@ public class JobTests
     public void Job05_NotAZipEndsInError()
     {
         using Harness h = new Harness();
-        h.ServeSheets(ifscl: "3.6.1.0", ifsclURL: h.url + "/ifscl.zip");
-        h.Serve("/ifscl.zip", "this is not a zip");
-        h.Start();
-        h.Until(() => h.Active("InstallButton"), what: "install button");
+        h.StartWithIFSCLOffered(System.Text.Encoding.UTF8.GetBytes("this is not a zip"));
         h.Click("InstallButton");
         h.Until(() => h.Updater.state == UpdaterManager.State.Error, what: "error");
         Assert.Equal(Localization.getUpdaterManager("errInvalidFile"), h.Updater.errorCode);
@@ -332,10 +323,7 @@ public class JobTests
         using Process discord = Process.Start(fake, "30");
         try
         {
-            h.ServeSheets(ifscl: "3.6.1.0", ifsclURL: h.url + "/ifscl.zip");
-            h.Serve("/ifscl.zip", Harness.Zip(("IFSCL.exe", "game")));
-            h.Start();
-            h.Until(() => h.Active("InstallButton"), what: "install button");
+            h.StartWithIFSCLOffered(Harness.Zip(("IFSCL.exe", "game")));
             h.Click("InstallButton");
             h.Frames(3);
             Assert.Contains("IFSCL 3.6.1", DiscordRichPresence.instance.description);
@@ -383,11 +371,8 @@ public class JobTests
     public void Job18_TaskbarProgress()
     {
         using Harness h = new Harness();
-        h.ServeSheets(ifscl: "3.6.1.0", ifsclURL: h.url + "/ifscl.zip");
-        h.Serve("/ifscl.zip", "not a zip, but it takes a while");
         h.delays["/ifscl.zip"] = 1500;
-        h.Start();
-        h.Until(() => h.Active("InstallButton"), what: "install button");
+        h.StartWithIFSCLOffered(System.Text.Encoding.UTF8.GetBytes("not a zip, but it takes a while"));
         Assert.Equal(TaskbarProgressBarState.NoProgress, WindowIconTools.ProgressState);
         h.Click("InstallButton");
         h.Frames(2);
@@ -401,10 +386,7 @@ public class JobTests
     public void Job19_CloseMinimizeAndDrag()
     {
         using Harness h = new Harness();
-        h.ServeSheets(ifscl: "3.6.1.0", ifsclURL: h.url + "/ifscl.zip");
-        h.Serve("/ifscl.zip", Harness.Zip(("IFSCL.exe", "game")));
-        h.Start();
-        h.Until(() => h.Active("InstallButton"), what: "install button");
+        h.StartWithIFSCLOffered(Harness.Zip(("IFSCL.exe", "game")));
         h.Click("InstallButton");
         h.Click("CloseButton");
         Assert.False(Application.isQuitting);

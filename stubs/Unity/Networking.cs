@@ -87,15 +87,15 @@ namespace UnityEngine.Networking
                     Finish(responseCode >= 400 ? Result.ProtocolError : Result.Success, responseCode >= 400 ? "HTTP/1.1 " + responseCode + " " + response.ReasonPhrase : null);
                 }
             }
-            catch (Exception e) when (e is HttpRequestException || e is OperationCanceledException || e is UriFormatException || e is IOException)
+            catch (Exception e)
             {
-                Finish(Result.ConnectionError, cancel.IsCancellationRequested ? "Request aborted" : "Cannot connect to destination host");
+                Finish(Result.ConnectionError, cancel.IsCancellationRequested ? "Request aborted" : e is HttpRequestException || e is UriFormatException ? "Cannot connect to destination host" : e.Message);
             }
         }
 
         void SendFile(string path)
         {
-            if (!File.Exists(path))
+            if (!File.Exists(path) || !CanRead(path))
             {
                 responseCode = 404;
                 Finish(Result.ProtocolError, "HTTP/1.1 404 Not Found");
@@ -108,6 +108,12 @@ namespace UnityEngine.Networking
                 Receive(fs);
             }
             Finish(Result.Success, null);
+        }
+
+        static bool CanRead(string path)
+        {
+            try { File.OpenRead(path).Dispose(); return true; }
+            catch (Exception) { return false; }
         }
 
         void Receive(Stream body)

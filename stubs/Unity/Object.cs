@@ -180,7 +180,8 @@ namespace UnityEngine
         {
             if (destroyed) return;
             if (activeInHierarchy) BecameInactive();
-            foreach (Transform child in transform.children.ToList()) child.gameObject.DestroyNow();
+            // The last children first: what was built on the others goes before them
+            foreach (Transform child in transform.children.AsEnumerable().Reverse().ToList()) child.gameObject.DestroyNow();
             foreach (Component c in components.ToList()) c.DestroyNow();
             transform.SetParent(null);
             roots.Remove(this);
