@@ -332,7 +332,6 @@ namespace UnityEngine
         public void SetSiblingIndex(int index)
         {
             if (_parent == null) return;
-            children.Remove(this);
             _parent.children.Remove(this);
             _parent.children.Insert(Mathf.Clamp(index, 0, _parent.children.Count), this);
         }
