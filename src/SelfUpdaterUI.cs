@@ -61,7 +61,8 @@ public class SelfUpdaterUI : MonoBehaviour
             .Replace("{perc}", Round.RoundToDecimals(downloadPercentage, 0).ToString())
             .Replace("{code}", manager.errorCode);
 
-        downloadButton.gameObject.SetActive(state == RentavexVersionManager.State.Obsolete || state == RentavexVersionManager.State.Unsupported || state == RentavexVersionManager.State.Error);
+        downloadButton.gameObject.SetActive(state == RentavexVersionManager.State.Obsolete || state == RentavexVersionManager.State.Unsupported
+            || (state == RentavexVersionManager.State.Error && manager.onlineData != null));
         cancelButton.gameObject.SetActive(state == RentavexVersionManager.State.Downloading);
         installButton.gameObject.SetActive(state == RentavexVersionManager.State.Downloaded);
         downloadButton.GetComponentInChildren<TMP_Text>().text = Localization.getRentavexUpdater("download");

@@ -44,7 +44,7 @@ public class SettingsPopup : MonoBehaviour
     }
 
     /// <summary>
-    /// Sets the current game's online data to the custom build (a zip, a .meta file or a folder ending with /) and downloads it
+    /// Hands the current game's updater online data for the custom build (a zip, a .meta file or a folder ending with /) and downloads it
     /// </summary>
     public void ConfirmCustomBuild()
     {
@@ -53,17 +53,12 @@ public class SettingsPopup : MonoBehaviour
         if (url == "" || updaterManager == null || updaterManager.canClose != 0) return;
         Cancel();
 
-        OnlineDataGame odg = OnlineData.Get(updaterManager.game);
-        if (odg == null)
-        {
-            odg = new OnlineDataGame();
-            OnlineData.Set(updaterManager.game, odg);
-        }
-        if (odg.currentPlatform == null) odg.platformDependentData.Add(OnlineData.PlatformCurrent, new OnlineDataGamePlatform());
+        // The custom build gets online data of its own: the sheets' data stays as it is for when it's cancelled
+        OnlineDataGame odg = new OnlineDataGame();
+        odg.platformDependentData.Add(OnlineData.PlatformCurrent, new OnlineDataGamePlatform());
 
         odg.curVerNum = Version.Custom;
         odg.URL = url;
-        odg.downloadMeta = null;
         Debug.Log("Custom build for " + updaterManager.game + ": " + url);
 
         updaterManager.onlineData = odg;

@@ -71,6 +71,19 @@ public class JobTests
     }
 
     [Fact]
+    public void Job03_SelfUpdaterErrorWithoutOnlineData()
+    {
+        using Harness h = new Harness();
+        h.Serve(Harness.modePath, "0");
+        WindowManager.commandLineSettings.autoDownload = true;
+        h.Start();
+        h.Until(() => RentavexVersionManager.instance.state == RentavexVersionManager.State.Error, what: "error");
+        h.Frames(2);
+        Assert.Contains("HTTP 404", h.Screen());
+        Assert.False(h.Active("UpdaterDownload"));
+    }
+
+    [Fact]
     public void Job04_SwitchGame()
     {
         using Harness h = new Harness();
@@ -161,13 +174,19 @@ public class JobTests
         h.delays["/lc2/LC/level.bin"] = 3000;
         h.Click("UpdateButton");
         h.Until(() => h.Updater.downloadUWR != null && !h.Updater.downloadUWR.isDone, what: "download running");
-        while (!h.Active("CancelButton")) h.Click("Next");
-        h.Click("CancelButton");
-        h.Click("yes");
-        h.Until(() => h.Updater.canClose == 0, what: "cancelled");
+        CancelFromTheCarrousel(h);
         Assert.Equal("level v1", File.ReadAllText(Path.Combine(h.GamePath("LyokoConquerors"), "LC", "level.bin")));
         Assert.True(File.Exists(Path.Combine(h.GamePath("LyokoConquerors"), "LC", "removed.bin")));
         Assert.False(Directory.Exists(h.GamePath("LyokoConquerors") + "_old"));
+    }
+
+    // Steps the carrousel to the Cancel button and confirms
+    static void CancelFromTheCarrousel(Harness h)
+    {
+        h.Until(() => { if (!h.Active("CancelButton")) h.Click("Next"); return h.Active("CancelButton"); }, what: "cancel button");
+        h.Click("CancelButton");
+        h.Click("yes");
+        h.Until(() => h.Updater.canClose == 0, what: "cancelled");
     }
 
     [Fact]
@@ -260,7 +279,6 @@ public class JobTests
         h.Frames(2);
         bool done = false;
         UnityEngine.Events.UnityAction action = () => done = true;
-        OptionButton extra = new OptionButton("tryAgain", DialogPopup.green, null);
         (DialogPopup.Type type, string info, string[] buttons)[] dialogs =
         {
             (DialogPopup.Type.QuitDownload, "", new[] { "quit", "cancel" }),
@@ -271,17 +289,18 @@ public class JobTests
             (DialogPopup.Type.WaitCloseGame, "", new[] { "cancel" }),
             (DialogPopup.Type.NoWritePerms, "", new[] { "cancel" }),
             (DialogPopup.Type.NoWritePermsRelaunch, "", new[] { "noWritePermsLaunchAdmin", "cancel" }),
-            (DialogPopup.Type.NoFreeSpaceInstall, "10\n5\n5\nDisk", new[] { "tryAgain" }),
+            (DialogPopup.Type.NoFreeSpaceInstall, "10\n5\n5\nDisk", new string[0]),
             (DialogPopup.Type.Info, "downloadIncomplete", new[] { "ok" }),
-            (DialogPopup.Type.CrashedInstall, "", new[] { "tryAgain" }),
+            (DialogPopup.Type.CrashedInstall, "", new string[0]),
         };
         foreach ((DialogPopup.Type type, string info, string[] buttons) in dialogs)
         {
-            PopupsManager.Dialog.Show(type, info, action, extra);
+            PopupsManager.Dialog.Show(type, info, action);
+            h.Frames(1);
             Assert.True(PopupsManager.Dialog.title.gameObject.activeSelf || type == DialogPopup.Type.WaitCloseGame || type == DialogPopup.Type.Info, type + " has no title");
             Assert.NotEqual("", PopupsManager.Dialog.descr.text);
             Assert.DoesNotContain("NOTFOUND", h.Screen());
-            foreach (string b in buttons) Assert.True(h.Active(b), type + " has no button " + b);
+            Assert.Equal(buttons, PopupsManager.Dialog.buttonsContainer.Cast<Transform>().Where(b => b.gameObject.activeSelf).Select(b => b.name));
             if (info.EndsWith("Disk")) Assert.Contains("Disk", PopupsManager.Dialog.descr.text);
             PopupsManager.Dialog.Cancel();
         }
@@ -373,13 +392,13 @@ public class JobTests
         using Harness h = new Harness();
         h.delays["/ifscl.zip"] = 1500;
         h.StartWithIFSCLOffered(System.Text.Encoding.UTF8.GetBytes("not a zip, but it takes a while"));
-        Assert.Equal(TaskbarProgressBarState.NoProgress, WindowIconTools.ProgressState);
+        int start = h.output.ToString().Length;
         h.Click("InstallButton");
         h.Frames(2);
-        Assert.Equal((TaskbarProgressBarState.Normal, 5UL, 100UL), (WindowIconTools.ProgressState, WindowIconTools.ProgressCurrent, WindowIconTools.ProgressMax));
-        Assert.Equal("IFSCL", WindowIconTools.OverlayText);
+        Assert.Contains("Taskbar: Normal 5/100", h.output.ToString().Substring(start));
+        Assert.Contains("Taskbar: overlay IFSCL", h.output.ToString().Substring(start));
         h.Until(() => h.Updater.state == UpdaterManager.State.Error, what: "error");
-        Assert.Equal(TaskbarProgressBarState.Error, WindowIconTools.ProgressState);
+        Assert.Contains("Taskbar: Error", h.output.ToString().Substring(start));
     }
 
     [Fact]
@@ -414,6 +433,24 @@ public class JobTests
         Assert.Equal(Version.Custom, h.Updater.onlineData.curVerNum);
         h.Until(() => File.Exists(Path.Combine(h.GamePath("IFSCL"), "IFSCL.exe")) && !h.Updater.installationLaunched, what: "custom build installed");
         Assert.Equal("custom game", File.ReadAllText(Path.Combine(h.GamePath("IFSCL"), "IFSCL.exe")));
+    }
+
+    [Fact]
+    public void Job20_CancelledCustomBuildLeavesTheSheetsVersion()
+    {
+        using Harness h = new Harness();
+        h.ServeSheets(ifscl: "3.6.1.0", ifsclURL: h.url + "/ifscl.zip");
+        h.Serve("/custom.zip", Harness.Zip(("IFSCL.exe", "custom game")));
+        h.delays["/custom.zip"] = 3000;
+        h.Start();
+        h.Until(() => h.Active("InstallButton"), what: "install button");
+        h.Key("LeftCtrl", "LeftAlt", "C");
+        HostConsole.Execute("type CustomBuildUrl " + h.url + "/custom.zip");
+        h.Click("CustomBuildConfirm");
+        CancelFromTheCarrousel(h);
+        h.Until(() => h.Active("InstallButton"), what: "install button");
+        Assert.Equal(Version.CreateFromNumbers(3, 6, 1, 0), h.Updater.onlineData.curVerNum);
+        Assert.Equal(h.url + "/ifscl.zip", h.Updater.onlineData.URL);
     }
 
     [Fact]

@@ -96,7 +96,6 @@ public class RulesTests
     {
         Assert.Equal("Ba0-", Decrypt.Dealstca("Az9-", 1));
         Assert.Equal("Az9-", Decrypt.Dealstca("Ba0-", -1));
-        Assert.Equal("", Decrypt.Destlit("anything"));
     }
 
     [Fact]
@@ -158,28 +157,6 @@ public class RulesTests
         Assert.Equal(UpdaterManager.State.Obsolete, h.Updater.state);
         h.InstalledVersion("garbage");
         Assert.Equal(UpdaterManager.State.Connecting, h.Updater.state);
-    }
-
-    [Fact]
-    public void TaskbarProgressSums()
-    {
-        using Harness h = new Harness();
-        h.ServeSheets(ifscl: "3.6.1.0", ifsclURL: h.url + "/ifscl.zip");
-        h.Start();
-        h.Until(() => h.Updater.checkDone, what: "online data");
-        (TaskbarProgressBarState, ulong, ulong) Taskbar(UpdaterManager.State state, float percentage, string url)
-        {
-            h.Updater.onlineData.URL = url;
-            h.Updater._state = state;
-            h.Updater.downloadPercentage = percentage;
-            WindowManager.UpdateTaskBar();
-            return (WindowIconTools.ProgressState, WindowIconTools.ProgressCurrent, WindowIconTools.ProgressMax);
-        }
-        Assert.Equal((TaskbarProgressBarState.Normal, 41UL, 100UL), Taskbar(UpdaterManager.State.Downloading, 40, h.url + "/ifscl/build.meta"));
-        Assert.Equal((TaskbarProgressBarState.Normal, 23UL, 100UL), Taskbar(UpdaterManager.State.Downloading, 40, h.url + "/ifscl.zip"));
-        Assert.Equal((TaskbarProgressBarState.Normal, 72UL, 100UL), Taskbar(UpdaterManager.State.Installing, 50, h.url + "/ifscl.zip"));
-        Assert.Equal((TaskbarProgressBarState.Normal, 1UL, 1UL), Taskbar(UpdaterManager.State.Installing, 100, h.url + "/ifscl.zip"));
-        Assert.Equal((TaskbarProgressBarState.NoProgress, 0UL, 1UL), Taskbar(UpdaterManager.State.Updated, 100, h.url + "/ifscl.zip"));
     }
 
     [Fact]

@@ -118,8 +118,6 @@ namespace Discord
     {
         readonly List<Action> pending;
 
-        public Activity? CurrentActivity { get; private set; }
-
         internal ActivityManager(List<Action> pending)
         {
             this.pending = pending;
@@ -127,7 +125,6 @@ namespace Discord
 
         public void UpdateActivity(Activity activity, UpdateActivityHandler callback)
         {
-            CurrentActivity = activity;
             Console.WriteLine("Discord: activity \"" + activity.Details + "\" / \"" + activity.State + "\" large=" + activity.Assets.LargeImage
                 + " small=" + activity.Assets.SmallImage + " (" + activity.Assets.SmallText + ")");
             pending.Add(() => callback?.Invoke(Result.Ok));
@@ -135,7 +132,6 @@ namespace Discord
 
         public void ClearActivity(ClearActivityHandler callback)
         {
-            CurrentActivity = null;
             Console.WriteLine("Discord: activity cleared");
             pending.Add(() => callback?.Invoke(Result.Ok));
         }

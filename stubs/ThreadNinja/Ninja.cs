@@ -14,22 +14,18 @@ namespace CielaSpike
         public static readonly object JumpToUnity = new object();
     }
 
-    public enum TaskState { Init, Running, Done, Error }
-
     // Runs the routine as a Unity coroutine; between JumpBack and JumpToUnity it runs on a thread, other yields ignored there
     public class Task : IEnumerator
     {
         readonly IEnumerator routine;
         volatile bool inBackground, ended;
 
-        public TaskState State { get; private set; } = TaskState.Init;
         public object Current { get; private set; }
 
         public Task(IEnumerator routine) { this.routine = routine; }
 
         public bool MoveNext()
         {
-            State = TaskState.Running;
             while (true)
             {
                 if (inBackground)
@@ -39,7 +35,6 @@ namespace CielaSpike
                 }
                 if (ended || !routine.MoveNext())
                 {
-                    if (State == TaskState.Running) State = TaskState.Done;
                     return false;
                 }
                 if (routine.Current == Ninja.JumpBack)
@@ -67,7 +62,6 @@ namespace CielaSpike
             catch (System.Exception e)
             {
                 Debug.LogException(e);
-                State = TaskState.Error;
                 ended = true;
             }
             inBackground = false;

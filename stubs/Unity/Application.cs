@@ -155,11 +155,7 @@ namespace UnityEngine
         }
     }
 
-    public struct RefreshRate
-    {
-        public uint numerator, denominator;
-        public double value => denominator == 0 ? 0 : (double)numerator / denominator;
-    }
+    public struct RefreshRate { }
 
     public struct Resolution
     {
@@ -171,13 +167,12 @@ namespace UnityEngine
     {
         public int width, height;
         public RefreshRate refreshRate;
-        public string name;
     }
 
-    // One display, a plain stand-in for the device: 1920x1080 at 60 Hz
+    // One display, a plain stand-in for the device: 1920x1080
     public static class Screen
     {
-        public static DisplayInfo mainWindowDisplayInfo => new DisplayInfo { width = 1920, height = 1080, refreshRate = new RefreshRate { numerator = 60, denominator = 1 }, name = "Display 1" };
+        public static DisplayInfo mainWindowDisplayInfo => new DisplayInfo { width = 1920, height = 1080 };
         public static int width { get; private set; } = 1920;
         public static int height { get; private set; } = 1080;
 

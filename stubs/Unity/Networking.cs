@@ -9,12 +9,7 @@ using System.Threading.Tasks;
 
 namespace UnityEngine.Networking
 {
-    public class UnityWebRequestAsyncOperation : YieldInstruction
-    {
-        readonly UnityWebRequest request;
-        internal UnityWebRequestAsyncOperation(UnityWebRequest request) { this.request = request; }
-        public bool isDone => request.isDone;
-    }
+    public class UnityWebRequestAsyncOperation : YieldInstruction { }
 
     public class UnityWebRequest
     {
@@ -54,7 +49,7 @@ namespace UnityEngine.Networking
         public UnityWebRequestAsyncOperation SendWebRequest()
         {
             Task.Run(Send);
-            return new UnityWebRequestAsyncOperation(this);
+            return new UnityWebRequestAsyncOperation();
         }
 
         public void Abort()

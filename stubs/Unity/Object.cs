@@ -9,7 +9,7 @@ using UnityEngine.Events;
 
 namespace UnityEngine
 {
-    public enum FindObjectsSortMode { None, InstanceID }
+    public enum FindObjectsSortMode { None }
     public enum FindObjectsInactive { Exclude, Include }
     public enum SendMessageOptions { RequireReceiver, DontRequireReceiver }
 
@@ -299,7 +299,6 @@ namespace UnityEngine
 
         public Transform parent { get { return _parent; } set { SetParent(value); } }
         public int childCount => children.Count;
-        public Transform GetChild(int index) => children[index];
         public IEnumerator GetEnumerator() => children.ToList().GetEnumerator();
 
         public void SetParent(Transform newParent, bool worldPositionStays = true)
@@ -335,7 +334,6 @@ namespace UnityEngine
             _parent.children.Remove(this);
             _parent.children.Insert(Mathf.Clamp(index, 0, _parent.children.Count), this);
         }
-        public void SetAsLastSibling() => SetSiblingIndex(int.MaxValue);
     }
 
     public class RectTransform : Transform
@@ -358,7 +356,6 @@ namespace UnityEngine
 
         public Coroutine StartCoroutine(IEnumerator routine) => PlayerLoop.StartCoroutine(this, routine);
         public void StopAllCoroutines() => PlayerLoop.StopCoroutines(this);
-        public void StopCoroutine(Coroutine routine) => PlayerLoop.Stop(routine);
 
         internal void Activate()
         {

@@ -7,7 +7,6 @@ namespace UnityEngine
     public static class Mathf
     {
         public static int Clamp(int value, int min, int max) => value < min ? min : value > max ? max : value;
-        public static float Clamp(float value, float min, float max) => value < min ? min : value > max ? max : value;
     }
 
     public struct Vector2
@@ -15,7 +14,6 @@ namespace UnityEngine
         public float x, y;
         public Vector2(float x, float y) { this.x = x; this.y = y; }
         public static Vector2 zero => new Vector2(0, 0);
-        public static Vector2 operator +(Vector2 a, Vector2 b) => new Vector2(a.x + b.x, a.y + b.y);
         public static Vector2 operator -(Vector2 a, Vector2 b) => new Vector2(a.x - b.x, a.y - b.y);
         public override string ToString() => "(" + x + ", " + y + ")";
     }
@@ -94,10 +92,9 @@ namespace UnityEngine
     public class Sprite : Object
     {
         public Texture2D texture { get; private set; }
-        public Rect rect { get; private set; }
 
         public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit = 100f)
-            => new Sprite { texture = texture, rect = rect, name = string.IsNullOrEmpty(texture.name) ? texture.width + "x" + texture.height : texture.name };
+            => new Sprite { texture = texture, name = string.IsNullOrEmpty(texture.name) ? texture.width + "x" + texture.height : texture.name };
     }
 
     public class Animator : Behaviour

@@ -20,7 +20,6 @@ namespace UnityEngine.Events
         List<UnityAction> listeners = new List<UnityAction>();
         public void AddListener(UnityAction call) => listeners.Add(call);
         public void RemoveListener(UnityAction call) => listeners.Remove(call);
-        public void RemoveAllListeners() => listeners.Clear();
         public void Invoke() { foreach (UnityAction a in listeners.ToList()) a(); }
 
         internal override UnityEventBase Clone()
@@ -36,7 +35,6 @@ namespace UnityEngine.Events
         List<UnityAction<T0>> listeners = new List<UnityAction<T0>>();
         public void AddListener(UnityAction<T0> call) => listeners.Add(call);
         public void RemoveListener(UnityAction<T0> call) => listeners.Remove(call);
-        public void RemoveAllListeners() => listeners.Clear();
         public void Invoke(T0 arg0) { foreach (UnityAction<T0> a in listeners.ToList()) a(arg0); }
 
         internal override UnityEventBase Clone()
@@ -65,18 +63,14 @@ namespace UnityEngine.UI
 
     public struct ColorBlock
     {
-        public Color normalColor, highlightedColor, pressedColor, selectedColor, disabledColor;
-        public float colorMultiplier, fadeDuration;
+        public Color normalColor, highlightedColor, pressedColor, disabledColor;
 
         public static ColorBlock defaultColorBlock => new ColorBlock
         {
             normalColor = new Color32(255, 255, 255, 255),
             highlightedColor = new Color32(245, 245, 245, 255),
             pressedColor = new Color32(200, 200, 200, 255),
-            selectedColor = new Color32(245, 245, 245, 255),
-            disabledColor = new Color32(200, 200, 200, 128),
-            colorMultiplier = 1,
-            fadeDuration = 0.1f
+            disabledColor = new Color32(200, 200, 200, 128)
         };
     }
 
