@@ -61,8 +61,7 @@ public class SelfUpdaterUI : MonoBehaviour
             .Replace("{perc}", Round.RoundToDecimals(downloadPercentage, 0).ToString())
             .Replace("{code}", manager.errorCode);
 
-        downloadButton.gameObject.SetActive(state == RentavexVersionManager.State.Obsolete || state == RentavexVersionManager.State.Unsupported
-            || (state == RentavexVersionManager.State.Error && manager.onlineData != null));
+        downloadButton.gameObject.SetActive(state == RentavexVersionManager.State.Obsolete || state == RentavexVersionManager.State.Unsupported);
         cancelButton.gameObject.SetActive(state == RentavexVersionManager.State.Downloading);
         installButton.gameObject.SetActive(state == RentavexVersionManager.State.Downloaded);
         downloadButton.GetComponentInChildren<TMP_Text>().text = Localization.getRentavexUpdater("download");

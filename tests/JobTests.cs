@@ -71,16 +71,21 @@ public class JobTests
     }
 
     [Fact]
-    public void Job03_SelfUpdaterErrorWithoutOnlineData()
+    public void Job03_FailedSetupDownload()
     {
         using Harness h = new Harness();
-        h.Serve(Harness.modePath, "0");
-        WindowManager.commandLineSettings.autoDownload = true;
+        h.ServeSheets(rentavex: "2.0.0.0", earliest: "1.9.0.0");
         h.Start();
+        h.Until(() => h.Active("UpdaterDownload"), what: "download offered");
+        h.Click("UpdaterDownload");
         h.Until(() => RentavexVersionManager.instance.state == RentavexVersionManager.State.Error, what: "error");
         h.Frames(2);
         Assert.Contains("HTTP 404", h.Screen());
         Assert.False(h.Active("UpdaterDownload"));
+        Assert.DoesNotContain("Exception", h.output.ToString());
+        h.Key("F5");
+        h.Until(() => h.Active("UpdaterDownload"), what: "download offered again");
+        Assert.Equal(RentavexVersionManager.State.Unsupported, RentavexVersionManager.instance.state);
     }
 
     [Fact]
