@@ -108,7 +108,7 @@ public class FileMetadata
         {
             string bytesWithSpaces = "";
             { //a scope is used because we don't need to keep these variables
-                int reminaginSpaces = Math.Max(0, 12 - (int)Math.Ceiling(Math.Log10(this.bytes + 1)));
+                int reminaginSpaces = Math.Max(0, 12 - this.bytes.ToString().Length);
                 for (int i = 0; i < reminaginSpaces; i++)
                     bytesWithSpaces += " ";
             }
@@ -116,7 +116,8 @@ public class FileMetadata
             System.DateTime date = this.date;
             date = TimeZoneInfo.ConvertTimeFromUtc(date, TimeZoneInfo.Local);
 
-            string localTimeZone = (TimeZoneInfo.Local.BaseUtcOffset.TotalHours >= 0 ? "+" : "-") + Math.Abs(TimeZoneInfo.Local.BaseUtcOffset.Hours).ToString("00") + Math.Abs(TimeZoneInfo.Local.BaseUtcOffset.Minutes).ToString("00");
+            TimeSpan utcOffset = TimeZoneInfo.Local.GetUtcOffset(date);
+            string localTimeZone = (utcOffset.TotalHours >= 0 ? "+" : "-") + Math.Abs(utcOffset.Hours).ToString("00") + Math.Abs(utcOffset.Minutes).ToString("00");
             string checksum = this.checksum != null ? this.checksum : "                                                                ";
 
             return string.Format("[ {0}{1} {2}-{3}-{4} {5}:{6}:{7}{8} {9}]  {10}{11}",

@@ -282,7 +282,7 @@ public class RentavexVersionManager : MonoBehaviour
             if (!UpdaterManager.IsDirectoryWritable(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles)))
                 requestPerms = DialogPopup.Type.NoWritePermsRelaunch;
 
-            if (requestPerms == DialogPopup.Type.NoWritePermsRelaunch && (int)Registry.GetValue($@"HKEY_CURRENT_USER\Software\{Application.companyName}\{Application.productName}",
+            if (requestPerms == DialogPopup.Type.NoWritePermsRelaunch && (int?)Registry.GetValue($@"HKEY_CURRENT_USER\Software\{Application.companyName}\{Application.productName}",
                 "ExpectAdminRelaunch", 0) == 1)
             {
                 UpdaterManager.RelaunchAsAdmin(Game.Nothing, action);

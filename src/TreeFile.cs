@@ -114,8 +114,9 @@ public class TreeFile {
 			if (treeFileIgnore == null || !(fi.FullName.Replace(dir.FullName, ".").Replace("\\", "/") == treeFileIgnore)) {
 				// Hash current file content into Sha256 value
 				string hash;
-				using(FileStream fs = fi.OpenRead()) {
-					hash = ByteArrayToString(SHA256.Create().ComputeHash(fs)).ToLower();
+				using(FileStream fs = fi.OpenRead())
+				using(SHA256 sha256 = SHA256.Create()) {
+					hash = ByteArrayToString(sha256.ComputeHash(fs)).ToLower();
 				}
 
 				files.Add(fi.FullName.Replace(dir.FullName, ".").Replace("\\", "/"), new FileMetadata(fi.FullName.Replace(dir.FullName, ".").Replace("\\", "/"), FileMetadata.Type.Executable, fi.LastWriteTimeUtc, hash, fi.Length));

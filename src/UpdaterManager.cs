@@ -856,6 +856,14 @@ public class UpdaterManager : MonoBehaviour
     public void CancelInstallation()
     {
         StopAllCoroutines();
+        installationLaunched = false;
+
+        if (Directory.Exists(gamePath + "_old")) {
+            DirectoryCopy(gamePath + "_old", gamePath, true, true);
+            Directory.Delete(gamePath + "_old", true);
+        }
+
+        Initialize();
     }
     
     public void StateDownloading() { DownloadUpdate(false); }
@@ -1127,6 +1135,7 @@ public class UpdaterManager : MonoBehaviour
                     if (downloadUWR.responseCode == 0) {
                         errorCode = "HTTP 0/Assumming disconnexion";
                         Debug.LogError("Error on downloading setup ("+gameName+") "+errorCode);
+                        DirectoryCopy(gamePath + "_old", gamePath, true, true);
                         state = State.NoConnexion;
                         downloadingSetup = false;
                         yield break;
@@ -1406,6 +1415,13 @@ public class UpdaterManager : MonoBehaviour
         if (!ZipUtil.CheckPass(zip, "")) {
             yield return Ninja.JumpToUnity;
             PopupsManager.Dialog.Show("passwordNotSupported", "", (List<OptionButton>)null, false, false, null);
+            if (Directory.Exists(gamePath + "_old")) Directory.Move(gamePath + "_old", gamePath);
+            installationLaunched = false;
+            errorCode = Localization.getPopup("passwordNotSupported");
+            state = State.Error;
+
+            StartCoroutine(getVersion());
+            StartCoroutine(updateIcon());
             yield return Ninja.JumpBack;
             yield break;
         }
@@ -1428,6 +1444,8 @@ public class UpdaterManager : MonoBehaviour
 
                 if (returnFromPopup == -1) {
                     Debug.LogError("Not enough space on the disk (required " + gameSize + ", available " + freeSpace + ")");
+                    if (Directory.Exists(gamePath + "_old")) Directory.Move(gamePath + "_old", gamePath);
+                    installationLaunched = false;
                     errorCode = Localization.getPopup("notEnoughSpace");
                     state = State.Error;
                     yield break;
@@ -1493,6 +1511,7 @@ public class UpdaterManager : MonoBehaviour
 
     public void UpdateInstallProgress(object sender, Ionic.Zip.ExtractProgressEventArgs e)
     {
+        e.Cancel = !installationLaunched;
         if (e.EventType == Ionic.Zip.ZipProgressEventType.Extracting_BeforeExtractEntry) {
             downloadPercentage_threadSafe = (int)((float)e.EntriesExtracted / e.EntriesTotal * 100);
         }
@@ -1772,7 +1791,7 @@ public class UpdaterManager : MonoBehaviour
             DialogPopup.Type permsInfoType = DialogPopup.Type.NoWritePerms;
             if (!IsDirectoryWritable(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles)))
                 permsInfoType = DialogPopup.Type.NoWritePermsRelaunch;
-            if (permsInfoType == DialogPopup.Type.NoWritePermsRelaunch && (int) Microsoft.Win32.Registry.GetValue(@"HKEY_CURRENT_USER\Software\" + Application.companyName+ @"\" + Application.productName, "ExpectAdminRelaunch", 0) == 1) {
+            if (permsInfoType == DialogPopup.Type.NoWritePermsRelaunch && (int?) Microsoft.Win32.Registry.GetValue(@"HKEY_CURRENT_USER\Software\" + Application.companyName+ @"\" + Application.productName, "ExpectAdminRelaunch", 0) == 1) {
                 RelaunchAsAdmin(game, action);
                 return false;
             }

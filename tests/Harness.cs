@@ -112,6 +112,7 @@ public class Harness : IDisposable
         catch (Exception) { }
     }
 
+    public void StopServer() => listener.Stop();
     public void Serve(string path, string text) => Serve(path, Encoding.UTF8.GetBytes(text));
     public void Serve(string path, byte[] body) { lock (served) served[path] = body; }
     public int Requested(string request) { lock (served) return requests.Count(r => r == request); }

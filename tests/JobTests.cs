@@ -2,6 +2,7 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Threading;
 using UnityEngine;
 using Xunit;
 
@@ -133,6 +134,47 @@ public class JobTests
         Assert.DoesNotContain("NOTFOUND", h.Updater.errorCode);
     }
 
+    // An installed IFSCL 3.0.0.0 offered 3.6.1.0 as this zip build: Update moves the game folder aside to install it
+    static void UpdateInstalledIFSCLWith(Harness h, byte[] zip)
+    {
+        h.ServeSheets(ifscl: "3.6.1.0", ifsclURL: h.url + "/ifscl.zip");
+        h.Serve("/ifscl.zip", zip);
+        h.Install("IFSCL", "IFSCL");
+        h.Start();
+        h.InstalledVersion("3.0.0.0");
+        h.Click("UpdateButton");
+    }
+
+    [Fact]
+    public void Job05_PasswordZipKeepsTheInstalledGame()
+    {
+        using Harness h = new Harness();
+        MemoryStream zip = new MemoryStream();
+        using (Ionic.Zip.ZipFile z = new Ionic.Zip.ZipFile { Password = "secret" })
+        {
+            z.AddEntry("IFSCL.exe", "new game");
+            z.Save(zip);
+        }
+        UpdateInstalledIFSCLWith(h, zip.ToArray());
+        h.Until(() => h.Updater.state == UpdaterManager.State.Error, what: "error");
+        Assert.Contains("password-protected", h.Screen());
+        Assert.Equal("#!/bin/sh\n", File.ReadAllText(Path.Combine(h.GamePath("IFSCL"), "IFSCL.exe")));
+        Assert.False(h.Updater.installationLaunched);
+    }
+
+    [Fact]
+    public void Job05_CancelInstallationRestoresTheGame()
+    {
+        using Harness h = new Harness();
+        UpdateInstalledIFSCLWith(h, Harness.Zip(Enumerable.Range(0, 5000).Select(i => ("Data/" + i, "data")).Append(("IFSCL.exe", "new game")).ToArray()));
+        h.Until(() => h.Updater.canClose == 2 && h.Updater.downloadPercentage > 0, what: "extraction");
+        CancelFromTheCarrousel(h);
+        Thread.Sleep(1000); // an extraction left running would write the new IFSCL.exe last
+        Assert.Equal("#!/bin/sh\n", File.ReadAllText(Path.Combine(h.GamePath("IFSCL"), "IFSCL.exe")));
+        Assert.False(Directory.Exists(h.GamePath("IFSCL") + "_old"));
+        Assert.False(h.Updater.installationLaunched);
+    }
+
     static readonly (string, string)[] lcBuild1 = { ("LC.exe", "game v1"), ("LC/level.bin", "level v1"), ("LC/removed.bin", "removed in v2") };
     static readonly (string, string)[] lcBuild2 = { ("LC.exe", "game v1"), ("LC/level.bin", "level v2") };
 
@@ -169,6 +211,20 @@ public class JobTests
         Assert.Equal(0, h.Requested("GET /lc2/LC.exe"));
         Assert.Contains("level.bin", File.ReadAllText(Path.Combine(h.GamePath("LyokoConquerors"), "build.meta")));
         Assert.False(Directory.Exists(h.GamePath("LyokoConquerors") + "_old"));
+    }
+
+    [Fact]
+    public void Job06_ConnexionLostRestoresThePreviousFiles()
+    {
+        using Harness h = new Harness();
+        InstallFilesBuildThenOfferUpdate(h);
+        h.delays["/lc2/LC/level.bin"] = 3000;
+        h.Click("UpdateButton");
+        h.Until(() => h.Updater.downloadUWR != null && !h.Updater.downloadUWR.isDone, what: "download running");
+        h.StopServer();
+        h.Until(() => h.Updater.state == UpdaterManager.State.NoConnexion, what: "connexion lost");
+        Assert.Equal("level v1", File.ReadAllText(Path.Combine(h.GamePath("LyokoConquerors"), "LC", "level.bin")));
+        Assert.True(File.Exists(Path.Combine(h.GamePath("LyokoConquerors"), "LC", "removed.bin")));
     }
 
     [Fact]

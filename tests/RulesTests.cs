@@ -39,6 +39,21 @@ public class RulesTests
         Assert.Equal(new DateTime(2020, 6, 22, 7, 6, 53), meta.files["./data"].date);
         Assert.Equal(FileMetadata.Type.Directory, meta.files["./data"].type);
         Assert.Null(meta.files["./data"].checksum);
+
+        // written on summer time, a date reads back the same
+        string tz = Environment.GetEnvironmentVariable("TZ");
+        Environment.SetEnvironmentVariable("TZ", "Europe/Paris");
+        TimeZoneInfo.ClearCachedData();
+        try
+        {
+            DateTime summer = new DateTime(2020, 6, 22, 0, 36, 53, DateTimeKind.Utc);
+            Assert.Equal(summer, new TreeFile(new FileMetadata("./a.txt", FileMetadata.Type.Executable, summer, sum, 4).ToString()).files["./a.txt"].date);
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable("TZ", tz);
+            TimeZoneInfo.ClearCachedData();
+        }
     }
 
     [Fact]
