@@ -24,6 +24,7 @@ public class CSVReader
     public void SetCSVData(string newString)
     {
         csvString = newString;
+        lines.Clear();
         foreach (string line in GetEscapedLines())
         {
             List<string> escapedItems = GetEscapedCells(line);
@@ -198,7 +199,7 @@ public class CSVReader
     /// <returns></returns>
     public string GetCell(CSVLine line, int column)
     {
-        return line[column];
+        return column < line.items.Count ? line[column] : "";
     }
 
     /// <summary>
@@ -255,7 +256,7 @@ public class CSVReader
         if (!IDExists(ID))
             return fallbackString;
         string result = Parse(ID, column);
-        if (!IDExists(ID) || fallbackIfBlank && result == "")
+        if (!GetColumns().Contains(column) || fallbackIfBlank && result == "")
             return fallbackString;
 
         return result;

@@ -66,8 +66,11 @@ public class DiscordController : MonoBehaviour
 
     void OnDestroy()
     {
-        if (discord != null)
+        if (discord != null && instance == this)
+        {
             discord.Dispose();
+            discord = null;
+        }
     }
 
 

@@ -117,13 +117,13 @@ public class DiscordRichPresence : MonoBehaviour
 
     public void LoadPreferences()
     {
-        showRichPresence = PlayerPrefs.GetInt("DRPC_show", 1) == 1;
-        displayDownloads = PlayerPrefs.GetInt("DRPC_dispDown", 1) == 1;
-        displayDownloadInfo = PlayerPrefs.GetInt("DRPC_dispDownInfo", 1) == 1;
-        displayPlaying = PlayerPrefs.GetInt("DRPC_dispPlay", 1) == 1;
-        displayPlayingInfo = PlayerPrefs.GetInt("DRPC_dispPlayInfo", 1) == 1;
-        displayRentavexUpdates = PlayerPrefs.GetInt("DRPC_dispKolUp", 1) == 1;
-        displayRentavexUpdatesInfo = PlayerPrefs.GetInt("DRPC_dispKolUpInfo", 1) == 1;
+        _showRichPresence = PlayerPrefs.GetInt("DRPC_show", 1) == 1;
+        _displayDownloads = PlayerPrefs.GetInt("DRPC_dispDown", 1) == 1;
+        _displayDownloadInfo = PlayerPrefs.GetInt("DRPC_dispDownInfo", 1) == 1;
+        _displayPlaying = PlayerPrefs.GetInt("DRPC_dispPlay", 1) == 1;
+        _displayPlayingInfo = PlayerPrefs.GetInt("DRPC_dispPlayInfo", 1) == 1;
+        _displayRentavexUpdates = PlayerPrefs.GetInt("DRPC_dispKolUp", 1) == 1;
+        _displayRentavexUpdatesInfo = PlayerPrefs.GetInt("DRPC_dispKolUpInfo", 1) == 1;
         if (!CheckPrefsLogic()) //if it fails, the function will set the prefs to their proper values
             SavePreferences();
     }

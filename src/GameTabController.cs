@@ -65,7 +65,7 @@ public class GameTabController : MonoBehaviour
             gameObject.SetActive(false);
         }
         
-        RefreshButtonsAppearence(activeGames[0]);
+        if (activeGames.Count > 0) RefreshButtonsAppearence(activeGames[0]);
     }
 
 	public void RefreshButtonsAppearence(string s)

@@ -84,12 +84,12 @@ public class Logger : MonoBehaviour {
                     break;
             }
 
-            return ((color != "" ? "<p style=\"color:" + color + "\">" : "<p>") + HTMLColors(logString.Trim('\n')) + "\n" + HTMLColors(stackTrace.Trim('\n')) + (color != "" ? "</p>" : "</p>")).Trim('\n').Replace("\n", "<br />\n");
+            return ((color != "" ? "<p style=\"color:" + color + "\">" : "<p>") + HTMLColors(System.Net.WebUtility.HtmlEncode(logString.Trim('\n'))) + "\n" + HTMLColors(System.Net.WebUtility.HtmlEncode(stackTrace.Trim('\n'))) + (color != "" ? "</p>" : "</p>")).Trim('\n').Replace("\n", "<br />\n");
         }
         public string HTMLColors(string input) {
             string output = input;
             // Regex to capture color tag
-            Regex colorRegex = new Regex(@"(?i)<color\s*=\s*(.+?)\s*>(.+?)<\/color>");
+            Regex colorRegex = new Regex(@"(?i)&lt;color\s*=\s*(.+?)\s*&gt;(.+?)&lt;\/color&gt;");
             MatchCollection matches = colorRegex.Matches(input);
             foreach (Match m in matches) {
                 output = output.Replace(m.Value, m.Result("<span style = \"color:$1\">$2</span>"));
@@ -118,7 +118,7 @@ public class Logger : MonoBehaviour {
                 //Create a range object to be added to select 
                 var range = document.createRange();
                 //get element and assign element to range as node content
-                ele.parentNode.getElementsByClassName(""content"")[0].innerText;
+                range.selectNodeContents(ele.parentNode.getElementsByClassName(""content"")[0]);
                 //remove any previous selection
                 window.getSelection().removeAllRanges();
                 ////add range with fresh content to selection so it get selected

@@ -615,18 +615,18 @@ public class OnlineDataRetriever
                 continue;
 
             Game game = Game.Nothing;
-            System.Enum.TryParse(line.items[csvReader.GetColumnIDIndex("game")], true, out game);
+            System.Enum.TryParse(csvReader.GetCell(line, csvReader.GetColumnIDIndex("game")), true, out game);
 
-            string[] buildNumbers = line.items[csvReader.GetColumnIDIndex("builds")].Replace("\r\n", "\n").Replace("\n\r", "\n").Split('\n');
+            string[] buildNumbers = csvReader.GetCell(line, csvReader.GetColumnIDIndex("builds")).Replace("\r\n", "\n").Replace("\n\r", "\n").Split('\n');
 
             KnownIssuesManager.Type type = KnownIssuesManager.Type.Generic;
-            System.Enum.TryParse(line.items[csvReader.GetColumnIDIndex("type")], true, out type);
+            System.Enum.TryParse(csvReader.GetCell(line, csvReader.GetColumnIDIndex("type")), true, out type);
 
             Dictionary<string, string> descrTranslated = new Dictionary<string, string>();
             foreach (string lang in Localization.languages)
             {
                 if (csvReader.GetColumns().Contains("descr_" + lang))
-                    descrTranslated.Add(lang, line.items[csvReader.GetColumnIDIndex("descr_" + lang)]);
+                    descrTranslated.Add(lang, csvReader.GetCell(line, csvReader.GetColumnIDIndex("descr_" + lang)));
             }
 
             KnownIssue issue = new KnownIssue(type, descrTranslated);

@@ -472,6 +472,7 @@ public class WindowManager: MonoBehaviour
 			{
 				case "-g":
 				case "--game:":
+				case "--game":
 					if(Enum.TryParse(param, out Game game))
 					{
 						Debug.Log("Launch parameter: game: " + param);
@@ -540,7 +541,7 @@ public class WindowManager: MonoBehaviour
 				else
 				{
 					int scale = 1;
-					for (scale = 1; pRes.width * (wP / 100f) <= w / scale && pRes.height * (hP / 100f) <= w / scale; scale++) { }
+					for (scale = 1; pRes.width * (wP / 100f) <= w / scale && pRes.height * (hP / 100f) <= h / scale; scale++) { }
 					scale = Mathf.Clamp(scale, 1, minScale);
 					width = w / scale;
 					height = h / scale;
@@ -648,7 +649,7 @@ public class WindowManager: MonoBehaviour
 		{
 			//Let the most recent update or install also handle the badge
 			if (u.state == UpdaterManager.State.Downloading || u.state == UpdaterManager.State.Installing ||
-				(u.isPlaying && pair.sprite != null))
+				(u.isPlaying && pair.sprite == null))
 				pair = (u.iconImage.sprite.texture, u.game.ToString());
 		}
 		return pair;

@@ -285,10 +285,11 @@ public class JobTests
     {
         using Harness h = new Harness();
         h.ServeSheets(ifscl: "3.6.1.0", ifsclURL: h.url + "/ifscl.zip");
-        h.Serve(Harness.knownIssuesPath, "ID,game,builds,type,descr_en,descr_fr\r\n1,IFSCL,win/3.6.1.0,Crash,The game crashes in the desert,Le jeu plante");
+        h.Serve(Harness.knownIssuesPath, "ID,game,builds,type,descr_en,descr_fr\r\n1,IFSCL,win/3.6.1.0,Crash,The game crashes in the desert,Le jeu plante\r\n");
         h.Install("IFSCL", "IFSCL");
         h.Start();
         h.Until(() => OnlineData.Get(Game.IFSCL)?.knownIssues.Get(new Version(3, 6, 1)) != null, what: "known issues");
+        Assert.DoesNotContain("Exception", h.output.ToString());
         h.InstalledVersion("3.6.1.0");
         Assert.Contains("KnownIssuesButtonText: \"" + Localization.getPopup("knownIssues_buttonCrash"), h.Screen());
         h.Click("KnownIssuesButton");
@@ -323,7 +324,7 @@ public class JobTests
         using Harness h = new Harness();
         h.ServeSheets(ifscl: "3.6.1.0", lc: "1.0.0.0", ifsclURL: h.url + "/ifscl.zip", lcURL: h.url + "/lc.zip");
         h.Serve("/lc.zip", Harness.Zip(("LC.exe", "game")));
-        string output = h.RunLauncher("-g=LyokoConquerors --auto-dl", "wait 3\nshow\n");
+        string output = h.RunLauncher("--game=LyokoConquerors --auto-dl", "wait 3\nshow\n");
         Assert.Contains("Launch parameter: game: LyokoConquerors", output);
         Assert.Contains("user32: window at 553,305 size 815x470", output);
         Assert.Contains("Title: \"Rentavex Launcher v.1.4.2\"", output);
@@ -403,12 +404,15 @@ public class JobTests
         using Process discord = Process.Start(fake, "30");
         try
         {
+            PlayerPrefs.SetInt("DRPC_dispPlay", 0);
+            PlayerPrefs.SetInt("DRPC_dispKolUp", 0);
             h.StartWithIFSCLOffered(Harness.Zip(("IFSCL.exe", "game")));
             h.Click("InstallButton");
             h.Frames(3);
             Assert.Contains("IFSCL 3.6.1", DiscordRichPresence.instance.description);
             Assert.Contains("%", DiscordRichPresence.instance.smallPicInfo);
             h.Until(() => h.Tail().Contains("Discord: activity \"" + DiscordRichPresence.instance.description), what: "activity sent");
+            Assert.False(DiscordRichPresence.instance.displayRentavexUpdates);
 
             DiscordRichPresence.instance.showRichPresence = false;
             Assert.False(DiscordRichPresence.instance.displayDownloads || DiscordRichPresence.instance.displayDownloadInfo);
@@ -427,8 +431,10 @@ public class JobTests
         h.ServeSheets();
         h.Start();
         h.Frames(2);
+        UnityEngine.Debug.LogError("Server said: <h1>502 Bad Gateway</h1>");
         foreach (string k in "UpArrow UpArrow DownArrow DownArrow LeftArrow RightArrow LeftArrow RightArrow B A".Split(' ')) h.Key(k);
         Assert.Contains("Launcher resolution set to: 815x470", File.ReadAllText(Path.Combine(h.dir, "RentavexLog.html")));
+        Assert.Contains("Server said: &lt;h1&gt;502", File.ReadAllText(Path.Combine(h.dir, "RentavexLog.html")));
         Assert.Contains("LOG SAVED", h.Screen());
         foreach (string k in "LeftArrow LeftArrow RightArrow RightArrow UpArrow DownArrow UpArrow DownArrow A B".Split(' ')) h.Key(k);
         Assert.Contains("Launcher resolution set to: 815x470", GUIUtility.systemCopyBuffer);

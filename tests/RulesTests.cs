@@ -104,6 +104,12 @@ public class RulesTests
         Assert.Equal("fb", csv.SafeParse("empty", "en", "fb", true));
         Assert.Equal("", csv.SafeParse("empty", "en", "fb", false));
         Assert.Equal(new[] { "en", "fr" }, csv.GetSimpleColumns());
+        Assert.Equal("fb", csv.SafeParse("q", "de", "fb"));
+
+        // a row short of cells reads blank; new data replaces the old
+        csv.SetCSVData("ID,en,fr\nshort,z");
+        Assert.Equal("", csv.Parse("short", "fr"));
+        Assert.False(csv.IDExists("q"));
     }
 
     [Fact]
