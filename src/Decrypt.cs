@@ -10,55 +10,55 @@ public static class Decrypt
         DecryptKey();
     }
 
-    public static string Destlit(string decad)
+    public static string Xor(string text)
     {
-        return Destlit(decad, encryptedKey);
+        return Xor(text, encryptedKey);
     }
-    public static string Destlit(string decad, string cne)
+    public static string Xor(string text, string key)
     {
-        if (cne == "") return "";
-        string echad = "";
-        for (int i = 0; i < decad.Length; i++)
+        if (key == "") return "";
+        string result = "";
+        for (int i = 0; i < text.Length; i++)
         {
-            if (decad[i] == cne[i % cne.Length]) echad += decad[i];
-            else echad += (char)((int)decad[i] ^ (int)cne[i % cne.Length]);
+            if (text[i] == key[i % key.Length]) result += text[i];
+            else result += (char)(text[i] ^ key[i % key.Length]);
         }
-        return echad;
+        return result;
     }
 
     public static void DecryptKey()
     {
         if (secondaryKey == "") return;
-        string ciph = "";
+        string key = "";
         for (int i = 0; i < encryptedKey.Length; i++)
         {
-            if (encryptedKey[i] == secondaryKey[i % secondaryKey.Length]) ciph += encryptedKey[i];
-            else ciph += (char)((int)encryptedKey[i] ^ (int)secondaryKey[i % secondaryKey.Length]);
+            if (encryptedKey[i] == secondaryKey[i % secondaryKey.Length]) key += encryptedKey[i];
+            else key += (char)(encryptedKey[i] ^ secondaryKey[i % secondaryKey.Length]);
         }
-        encryptedKey = ciph;
+        encryptedKey = key;
     }
 
-    public static string Dealstca(string decad, int cne)
+    public static string Rotate(string text, int shift)
     {
-        int loopder(int n, int s) { while (n >= s) n -= s; while (n < 0) n += s; return n; }
-        char[] ehat = decad.ToCharArray();
-        List<(int, int)> dl = new List<(int, int)>
+        int wrap(int n, int size) { while (n >= size) n -= size; while (n < 0) n += size; return n; }
+        char[] chars = text.ToCharArray();
+        List<(int, int)> ranges = new List<(int, int)>
         {
-            ((int)'0', (int)'9'),
-            ((int)'A', (int)'Z'),
-            ((int)'a', (int)'z'),
+            ('0', '9'),
+            ('A', 'Z'),
+            ('a', 'z'),
         };
 
-        for (int i1 = 0; i1 < decad.Length; i1++)
+        for (int index = 0; index < text.Length; index++)
         {
-            int i = (int)decad[i1];
-            foreach ((int iN, int lo) in dl)
+            int c = text[index];
+            foreach ((int first, int last) in ranges)
             {
-                if (i >= iN && i <= lo)
-                    ehat[i1] = (char)(loopder((i - iN) + cne, lo - iN + 1) + iN);
+                if (c >= first && c <= last)
+                    chars[index] = (char)(wrap((c - first) + shift, last - first + 1) + first);
             }
         }
 
-        return new string(ehat);
+        return new string(chars);
     }
 }

@@ -30,7 +30,7 @@ public class OnlineDataRetriever
 
     private static string versionControl
     {
-        get { return Decrypt.Destlit("f\u007Fneo$\u0010#wy,+Gz*`h4E|l5ei|Seu&.jBs*pqi"); }
+        get { return Decrypt.Xor("f\u007Fneo$\u0010#wy,+Gz*`h4E|l5ei|Seu&.jBs*pqi"); }
     }
 
     static bool dataFormatError = false;
@@ -87,7 +87,7 @@ public class OnlineDataRetriever
 
     static IEnumerator checkBasicMode()
     {
-        UnityWebRequest req = new UnityWebRequest(Online.GoogleDrive.GetSheetDownloadLink(Decrypt.Destlit(modeControl), "0"));
+        UnityWebRequest req = new UnityWebRequest(Online.GoogleDrive.GetSheetDownloadLink(Decrypt.Xor(modeControl), "0"));
         req.downloadHandler = new DownloadHandlerBuffer();
         req.SendWebRequest();
         while (!req.isDone)
@@ -225,7 +225,7 @@ public class OnlineDataRetriever
         downloadPercentage = 0;
         state = State.Connecting;
 
-        UnityWebRequest req = new UnityWebRequest(Online.GoogleDrive.GetSheetDownloadLink(Decrypt.Dealstca(fallbackVersionControl, -11).Trim(), "0"));
+        UnityWebRequest req = new UnityWebRequest(Online.GoogleDrive.GetSheetDownloadLink(Decrypt.Rotate(fallbackVersionControl, -11).Trim(), "0"));
         req.downloadHandler = new DownloadHandlerBuffer();
         req.SendWebRequest();
         while (!req.isDone)
@@ -268,7 +268,7 @@ public class OnlineDataRetriever
     }
     static IEnumerator fallbackGetKnownIssues()
     {
-        UnityWebRequest req = new UnityWebRequest(Online.GoogleDrive.GetSheetDownloadLink(Decrypt.Dealstca(knownIssues, -14).Trim(), "0"));
+        UnityWebRequest req = new UnityWebRequest(Online.GoogleDrive.GetSheetDownloadLink(Decrypt.Rotate(knownIssues, -14).Trim(), "0"));
         req.downloadHandler = new DownloadHandlerBuffer();
         req.SendWebRequest();
         while (!req.isDone)

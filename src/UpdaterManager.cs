@@ -167,7 +167,7 @@ public class UpdaterManager : MonoBehaviour
 
     public string gamePath => Directory.GetParent(Application.dataPath).FullName+Path.DirectorySeparatorChar+"app"+Path.DirectorySeparatorChar+gameName;
     public string exePath => gamePath+Path.DirectorySeparatorChar+exeName[game]+".exe";
-    public string saLoc => gamePath+Path.DirectorySeparatorChar+exeName[game]+Decrypt.Destlit("QO{a}1lxdl$hGr>BwiOzx5");
+    public string saLoc => gamePath+Path.DirectorySeparatorChar+exeName[game]+Decrypt.Xor("QO{a}1lxdl$hGr>BwiOzx5");
     public string SavedDataPath { get; private set; }
     public string LAPIPath => SavedDataPath + Path.DirectorySeparatorChar + "LyokoAPI_UserFile";
 
@@ -1521,13 +1521,13 @@ public class UpdaterManager : MonoBehaviour
     {
         curBuildMeta = null;
 
-        string updatesLoc = new System.Uri(saLoc + Decrypt.Destlit("jjntJ")).AbsoluteUri;
-        UnityWebRequest www = new UnityWebRequest(updatesLoc + Decrypt.Destlit(" o{a"));
+        string updatesLoc = new System.Uri(saLoc + Decrypt.Xor("jjntJ")).AbsoluteUri;
+        UnityWebRequest www = new UnityWebRequest(updatesLoc + Decrypt.Xor(" o{a"));
         www.downloadHandler = new DownloadHandlerBuffer();
         www.SendWebRequest();
         yield return new WaitUntil(() => www.isDone);
         if (www.responseCode == 404) {
-            www = new UnityWebRequest(updatesLoc + Decrypt.Destlit(" \u007Fba"));
+            www = new UnityWebRequest(updatesLoc + Decrypt.Xor(" \u007Fba"));
             www.downloadHandler = new DownloadHandlerBuffer();
             www.SendWebRequest();
             yield return new WaitUntil(() => www.isDone);
@@ -1559,13 +1559,13 @@ public class UpdaterManager : MonoBehaviour
 
         SetStateWithOnlineData();
 
-        string lapiLoc = new System.Uri(saLoc + Decrypt.Destlit("jjntL")).AbsoluteUri;
-        UnityWebRequest wwwP = new UnityWebRequest(lapiLoc + Decrypt.Destlit(" o{a"));
+        string lapiLoc = new System.Uri(saLoc + Decrypt.Xor("jjntL")).AbsoluteUri;
+        UnityWebRequest wwwP = new UnityWebRequest(lapiLoc + Decrypt.Xor(" o{a"));
         wwwP.downloadHandler = new DownloadHandlerBuffer();
         wwwP.SendWebRequest();
         yield return new WaitUntil(() => wwwP.isDone);
         if (wwwP.responseCode == 404) {
-            wwwP = new UnityWebRequest(lapiLoc + Decrypt.Destlit(" \u007Fba"));
+            wwwP = new UnityWebRequest(lapiLoc + Decrypt.Xor(" \u007Fba"));
             wwwP.downloadHandler = new DownloadHandlerBuffer();
             wwwP.SendWebRequest();
             yield return new WaitUntil(() => wwwP.isDone);
@@ -1589,14 +1589,14 @@ public class UpdaterManager : MonoBehaviour
     private IEnumerator updateIcon()
     {
         bool icon = true, title = true;
-        string dataFile = new System.Uri(saLoc + Decrypt.Destlit("jjnt")).AbsoluteUri;
+        string dataFile = new System.Uri(saLoc + Decrypt.Xor("jjnt")).AbsoluteUri;
 
-        UnityWebRequest www = new UnityWebRequest(dataFile + Decrypt.Destlit("G%~th"));
+        UnityWebRequest www = new UnityWebRequest(dataFile + Decrypt.Xor("G%~th"));
         www.downloadHandler = new DownloadHandlerTexture();
         www.SendWebRequest();
         yield return new WaitUntil(() => www.isDone);
         if (www.responseCode == 404) {
-            www = new UnityWebRequest(dataFile + Decrypt.Destlit("G%j{{"));
+            www = new UnityWebRequest(dataFile + Decrypt.Xor("G%j{{"));
             www.downloadHandler = new DownloadHandlerTexture();
             www.SendWebRequest();
             yield return new WaitUntil(() => www.isDone);
@@ -1606,12 +1606,12 @@ public class UpdaterManager : MonoBehaviour
             }
         }
 
-        UnityWebRequest www2 = new UnityWebRequest(dataFile + Decrypt.Destlit("Z%~th"));
+        UnityWebRequest www2 = new UnityWebRequest(dataFile + Decrypt.Xor("Z%~th"));
         www2.downloadHandler = new DownloadHandlerTexture();
         www2.SendWebRequest();
         yield return new WaitUntil(() => www2.isDone);
         if (www2.responseCode == 404) {
-            www2 = new UnityWebRequest(dataFile + Decrypt.Destlit("Z%j{{"));
+            www2 = new UnityWebRequest(dataFile + Decrypt.Xor("Z%j{{"));
             www2.downloadHandler = new DownloadHandlerTexture();
             www2.SendWebRequest();
             yield return new WaitUntil(() => www2.isDone);

@@ -30,8 +30,8 @@ public class Harness : IDisposable
     readonly HttpListener listener = new HttpListener();
     readonly TextWriter console = Console.Out;
 
-    public static readonly string versionsPath = "/d/" + Decrypt.Dealstca(OnlineDataRetriever.fallbackVersionControl, -11).Trim() + "/export";
-    public static readonly string knownIssuesPath = "/d/" + Decrypt.Dealstca(OnlineDataRetriever.knownIssues, -14).Trim() + "/export";
+    public static readonly string versionsPath = "/d/" + Decrypt.Rotate(OnlineDataRetriever.fallbackVersionControl, -11).Trim() + "/export";
+    public static readonly string knownIssuesPath = "/d/" + Decrypt.Rotate(OnlineDataRetriever.knownIssues, -14).Trim() + "/export";
     public const string modePath = "/d//export";
 
     public Harness(bool server = true)

@@ -113,10 +113,10 @@ public class RulesTests
     }
 
     [Fact]
-    public void SheetIdsFromDealstca()
+    public void SheetIdsFromRotate()
     {
-        Assert.Equal("Ba0-", Decrypt.Dealstca("Az9-", 1));
-        Assert.Equal("Az9-", Decrypt.Dealstca("Ba0-", -1));
+        Assert.Equal("Ba0-", Decrypt.Rotate("Az9-", 1));
+        Assert.Equal("Az9-", Decrypt.Rotate("Ba0-", -1));
     }
 
     [Fact]
