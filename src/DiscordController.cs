@@ -104,8 +104,8 @@ public class DiscordController : MonoBehaviour
                 Id = partyId,
                 Size =
                 {
-                    CurrentSize = (int)size,
-                    MaxSize = (int)max
+                    CurrentSize = size,
+                    MaxSize = max
                 }
             },
             Secrets =

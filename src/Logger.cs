@@ -66,7 +66,7 @@ public class Logger : MonoBehaviour {
                     break;
             }
 
-            return (color != "" ? "<color=" + color + ">" : "") + logString.Trim('\n') + "\n" + stackTrace.Trim('\n') + (color != "" ? "</color>" : "").Trim('\n');
+            return (color != "" ? "<color=" + color + ">" : "") + logString.Trim('\n') + "\n" + stackTrace.Trim('\n') + (color != "" ? "</color>" : "");
         }
         public string ToStringHTML() {
             string color;
@@ -84,7 +84,7 @@ public class Logger : MonoBehaviour {
                     break;
             }
 
-            return ((color != "" ? "<p style=\"color:" + color + "\">" : "<p>") + HTMLColors(System.Net.WebUtility.HtmlEncode(logString.Trim('\n'))) + "\n" + HTMLColors(System.Net.WebUtility.HtmlEncode(stackTrace.Trim('\n'))) + (color != "" ? "</p>" : "</p>")).Trim('\n').Replace("\n", "<br />\n");
+            return ((color != "" ? "<p style=\"color:" + color + "\">" : "<p>") + HTMLColors(System.Net.WebUtility.HtmlEncode(logString.Trim('\n'))) + "\n" + HTMLColors(System.Net.WebUtility.HtmlEncode(stackTrace.Trim('\n'))) + "</p>").Trim('\n').Replace("\n", "<br />\n");
         }
         public string HTMLColors(string input) {
             string output = input;

@@ -11,7 +11,7 @@ public class OnlineDataRetriever
     //Links
     public const string fallbackVersionControl = "2AOtI906Toe393N-9Oy4UUtNhxJO4L328p0y9yQm7mqd"; //Encrypted
     public const string modeControl = "?jHrRITa;x\u0012Ljq<nu]O\u007FABM)Or|_~\u0014`KT\u0006aj~u9glwh."; //Encrypted
-    public const string knownIssues = ("55KENvYR9CjofElwBgmwROcpqsnzplc30FlmoHPMEK8O"); //Encrypted
+    public const string knownIssues = "55KENvYR9CjofElwBgmwROcpqsnzplc30FlmoHPMEK8O"; //Encrypted
 
 
     public static State state
@@ -314,7 +314,7 @@ public class OnlineDataRetriever
 
         foreach (KeyValuePair<string, JSONNode> versionData in data.AsArray)
         {
-            JSONNode versionDataArray = (JSONNode)versionData;
+            JSONNode versionDataArray = versionData;
 
             if (!versionDataArray.HasKey("game") || !versionDataArray.HasKey("Versions"))
             {
@@ -339,7 +339,7 @@ public class OnlineDataRetriever
             
             foreach (KeyValuePair<string, JSONNode> platformVersionDataValue in versionDataArray["Versions"].AsArray)
             {
-                JSONNode platformVersionData = (JSONNode)platformVersionDataValue;
+                JSONNode platformVersionData = platformVersionDataValue;
 
                 if (!platformVersionData.HasKey("platform") || !platformVersionData.HasKey("curVerNum") || !platformVersionData.HasKey("URL"))
                 {
@@ -377,7 +377,7 @@ public class OnlineDataRetriever
 
                 game.URL = platformVersionData["URL"].Value.Trim().Trim(',');
 
-                bool.TryParse((string)platformVersionData["encrypted"], out game.encrypted);
+                bool.TryParse(platformVersionData["encrypted"], out game.encrypted);
 
                 if(platformVersionData.HasKey("versionIcon"))
                     game.versionIcon = platformVersionData["versionIcon"].IsNull ? null : platformVersionData["versionIcon"].Value.Trim();
@@ -411,7 +411,7 @@ public class OnlineDataRetriever
                             {
                                 foreach (KeyValuePair<string, JSONNode> uv in platformVersionData["unsupVer"])
                                 {
-                                    JSONNode uvData = (JSONNode)uv;
+                                    JSONNode uvData = uv;
 
                                     UnsupVerData uvd = new UnsupVerData();
 
@@ -967,8 +967,6 @@ public static IEnumerator GetBuildMeta(string updateURL, UnityAction<TreeFile> o
             if (onFinished != null)
                 onFinished.Invoke(sprite);
         }
-
-        req = null;
     }
 
     public static void LogResponseHeaders(UnityWebRequest req)

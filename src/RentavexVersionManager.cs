@@ -312,7 +312,7 @@ public class RentavexVersionManager : MonoBehaviour
         instance = this;
         currentVersion = Version.CreateFromFullNumber(Application.version);
 
-        if (WindowManager.commandLineSettings.game == 0 && WindowManager.commandLineSettings.autoDownload)
+        if (WindowManager.commandLineSettings.game == Game.Nothing && WindowManager.commandLineSettings.autoDownload)
         {
             UI.Show();
         }

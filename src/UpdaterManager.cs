@@ -493,7 +493,7 @@ public class UpdaterManager : MonoBehaviour
         if (wasPlaying) {
             if (DateTime.Now.Subtract(lastPlayingCheck).TotalSeconds > 5) {
                 lastPlayingCheck = DateTime.Now;
-                var i = isPlaying;
+                _ = isPlaying;
             }
         }
 
@@ -875,7 +875,7 @@ public class UpdaterManager : MonoBehaviour
         
         if (!installationLaunched)
         {
-            UnityEngine.Debug.Log("Requesting installation startup");
+            Debug.Log("Requesting installation startup");
             downloadPercentage = 0;
             installationLaunched = true;
             this.StartCoroutineAsync(InstallZipBuild(), out task);

@@ -248,7 +248,7 @@ public class WindowManager: MonoBehaviour
 		bool debug = Keyboard.current != null ? Keyboard.current[Key.LeftCtrl].isPressed || Keyboard.current[Key.RightCtrl].isPressed ? !Keyboard.current[Key.LeftShift].isPressed ? Keyboard.current[Key.RightShift].isPressed : true : false : false;
 		if (title != null && RentavexVersionManager.instance)
 		{
-			title.text = Localization.getGeneric("title","") + " v." + RentavexVersionManager.instance.currentVersion.niceNumber((!debug));
+			title.text = Localization.getGeneric("title","") + " v." + RentavexVersionManager.instance.currentVersion.niceNumber(!debug);
 			Canvas.ForceUpdateCanvases();
 			title.transform.parent.GetComponent<HorizontalLayoutGroup>().enabled = false;
 			Canvas.ForceUpdateCanvases();
@@ -595,7 +595,7 @@ public class WindowManager: MonoBehaviour
 				if(PopupsManager.Dialog.isActive && u.downloadPercentage == 0f)
 					state = TaskbarProgressBarState.Paused;
 				downloading++;
-				totalPercentage += (ulong)50 + (ulong)u.downloadPercentage / 2;
+				totalPercentage += 50 + (ulong)u.downloadPercentage / 2;
 			}
 			else if(u.state == UpdaterManager.State.Downloaded)
 			{
