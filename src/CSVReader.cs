@@ -39,7 +39,7 @@ public class CSVReader
     public List<string> GetEscapedLines()
     {
         List<string> resultLines = new List<string>();
-        bool escapeMode = false, escapedQuoteFount = false; //the second is only for escaped quotes, to make sure the escaped input *only has 1* quote
+        bool escapeMode = false, escapedQuoteFound = false; //the second is only for escaped quotes, to make sure the escaped input *only has 1* quote
         string curLine = "";
         //is it heavy? maybe. it works. if it ain't broke, don't fix it.
         if (string.IsNullOrEmpty(csvString))
@@ -50,28 +50,28 @@ public class CSVReader
         }
         foreach (char c in csvString)
         {
-            if (escapeMode && escapedQuoteFount)
+            if (escapeMode && escapedQuoteFound)
             {
                 escapeMode = false;
-                escapedQuoteFount = false;
+                escapedQuoteFound = false;
             }
             if (c == '\"')
             {
-                if (!escapeMode && !escapedQuoteFount)
+                if (!escapeMode && !escapedQuoteFound)
                 { //if isn't escaping, and escape isn't started
                     escapeMode = true;
                 }
-                else if (escapeMode && !escapedQuoteFount)
+                else if (escapeMode && !escapedQuoteFound)
                 {
                     //might be end escape, or escaped quote
                     //but escape mode is active
                     //and we've found one quote
-                    escapedQuoteFount = true;
+                    escapedQuoteFound = true;
                 }
             }
             if (c == LINE_PARSER)
             {
-                if (escapeMode && !escapedQuoteFount)
+                if (escapeMode && !escapedQuoteFound)
                 {
                     //case where line parser is in escaped text, which allows for newlines
                     curLine += c.ToString();
@@ -109,15 +109,15 @@ public class CSVReader
             return resultParsed;
         }
 
-        bool escapeMode = false, escapedQuoteFount = false, escapedQuote = false;
+        bool escapeMode = false, escapedQuoteFound = false, escapedQuote = false;
         string parsedCell = "";
 
         foreach (char c in line)
         {
-            if (escapeMode && escapedQuoteFount)
+            if (escapeMode && escapedQuoteFound)
             {
                 escapeMode = false;
-                escapedQuoteFount = false;
+                escapedQuoteFound = false;
             }
             if (c == '\"')
             {
@@ -133,16 +133,16 @@ public class CSVReader
                 else
                     escapedQuote = true;
 
-                if (!escapeMode && !escapedQuoteFount)
+                if (!escapeMode && !escapedQuoteFound)
                 { //if isn't escaping, and escape isn't started
                     escapeMode = true;
                 }
-                else if (escapeMode && !escapedQuoteFount)
+                else if (escapeMode && !escapedQuoteFound)
                 {
                     //might be end escape, or escaped quote
                     //but escape mode is active
                     //and we've found one quote
-                    escapedQuoteFount = true;
+                    escapedQuoteFound = true;
                 }
 
             }
@@ -150,7 +150,7 @@ public class CSVReader
                 escapedQuote = false;
             if (c == CELL_PARSER)
             {
-                if (escapeMode && !escapedQuoteFount)
+                if (escapeMode && !escapedQuoteFound)
                 {
                     //case where cell parser is in escaped text, which allows for commas
                     parsedCell += c.ToString();

@@ -163,17 +163,17 @@ public class DialogPopup : MonoBehaviour
                 if (action == null) { Debug.LogWarning("DialogPopup.Show(Type type,string infoDescr = \"\",UnityAction action = null) error: \"type\" is \"KnownIssues\" and no action argument is provided"); return; }
                 infoDescr = infoDescr.Replace("\r\n", "\n").Replace("\n\r", "\n");
                 string[] infosKI = infoDescr.Split(new char[] { '\n' }, 3);
-                string p = infosKI[0];
+                string issueType = infosKI[0];
                 string severity = infosKI.Length > 2 ? infosKI[1] : "unavailable";
                 string content = infosKI[(infosKI.Length > 2 ? 2 : 1)];
 
-                string txt1 = Localization.getPopup("knownIssues_contentBefore");
-                string txt2 = Localization.getPopup("knownIssues_contentAfter_" + severity);
+                string contentBefore = Localization.getPopup("knownIssues_contentBefore");
+                string contentAfter = Localization.getPopup("knownIssues_contentAfter_" + severity);
 
-                string txt3 = "<line-height=150%>\r\n<line-height=100%><margin=5><mark=#FFFF00 padding=\"40,40,50,30\"><font=\"Primus SDF\">";
-                string txt4 = "</font></mark></margin><line-height=150%>\r\n<line-height=100%>";
+                string markStart = "<line-height=150%>\r\n<line-height=100%><margin=5><mark=#FFFF00 padding=\"40,40,50,30\"><font=\"Primus SDF\">";
+                string markEnd = "</font></mark></margin><line-height=150%>\r\n<line-height=100%>";
 
-                Show("untranslated_" + txt1 + txt3 + content + txt4 + txt2, "knownIssues_title" + p, new List<OptionButton>() {
+                Show("untranslated_" + contentBefore + markStart + content + markEnd + contentAfter, "knownIssues_title" + issueType, new List<OptionButton>() {
                     new OptionButton("knownIssues_changelog", green, CreateButtonAction(action), OptionButton.TextMode.DoNotModify),
                     new OptionButton("ok", blue, CreateButtonAction(Cancel),OptionButton.TextMode.FirstToUpper)
                 }, false, false, Cancel);

@@ -318,14 +318,14 @@ public class DiscordRichPresence : MonoBehaviour
 
     public string TypeToName(Type t, Version v)
     {
-        string language = "{game}";
+        string text = "{game}";
         if (downloading || playing || installing)
-            language = Localization.getDiscordRichPresence("game_" + (downloading ? "downloading" : playing ? "playing" : installing ? "installing" : ""), DiscordClientLang);
+            text = Localization.getDiscordRichPresence("game_" + (downloading ? "downloading" : playing ? "playing" : installing ? "installing" : ""), DiscordClientLang);
         switch (t)
         {
-            default: return language.Replace("{game}", defDescription);
-            case Type.IFSCL: return language.Replace("{game}", "IFSCL" + (v != null ? " " + v.niceNumber(true) : ""));
-            case Type.LyokoConquerors: return language.Replace("{game}", "LyokoConquerors" + (v != null ? " " + v.niceNumber(true) : ""));
+            default: return text.Replace("{game}", defDescription);
+            case Type.IFSCL: return text.Replace("{game}", "IFSCL" + (v != null ? " " + v.niceNumber(true) : ""));
+            case Type.LyokoConquerors: return text.Replace("{game}", "LyokoConquerors" + (v != null ? " " + v.niceNumber(true) : ""));
         }
     }
 

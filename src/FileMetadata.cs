@@ -108,8 +108,8 @@ public class FileMetadata
         {
             string bytesWithSpaces = "";
             { //a scope is used because we don't need to keep these variables
-                int reminaginSpaces = Math.Max(0, 12 - this.bytes.ToString().Length);
-                for (int i = 0; i < reminaginSpaces; i++)
+                int remainingSpaces = Math.Max(0, 12 - this.bytes.ToString().Length);
+                for (int i = 0; i < remainingSpaces; i++)
                     bytesWithSpaces += " ";
             }
 

@@ -42,17 +42,17 @@ public class GameTabController : MonoBehaviour
 					fill.transform.SetSiblingIndex(fill.transform.GetSiblingIndex() - 1);
 				}
 				
-				GameObject gameObject = Instantiate(prefab, layout.transform);
-				gameObject.name = s;
-                TMP_Text text = gameObject.GetComponentInChildren<TMP_Text>();
+				GameObject tab = Instantiate(prefab, layout.transform);
+				tab.name = s;
+                TMP_Text text = tab.GetComponentInChildren<TMP_Text>();
                 text.text = Regex.Replace(Regex.Replace(s, @"(\P{Ll})(\P{Ll}\p{Ll})", "$1 $2"), @"(\p{Ll})(\P{Ll})", "$1 $2");
 
-                Button b = gameObject.GetComponent<Button>();
+                Button b = tab.GetComponent<Button>();
                 b.onClick.AddListener(delegate { buttonAction(s); RefreshButtonsAppearence(s); });
                 buttons.Add(b);
 
-                gameObject.transform.SetSiblingIndex(gameObject.transform.GetSiblingIndex() - 1);
-                gameObject.SetActive(true);
+                tab.transform.SetSiblingIndex(tab.transform.GetSiblingIndex() - 1);
+                tab.SetActive(true);
             }
 
 			layout.enabled = false;

@@ -179,10 +179,10 @@ public class UpdaterManager : MonoBehaviour
             if (_gameDrive == null)
             {
                 DirectoryInfo gameDirInfo = new DirectoryInfo(Application.dataPath);
-                String g_rootPath = gameDirInfo.Root.FullName;
+                string rootPath = gameDirInfo.Root.FullName;
 
-                if (!g_rootPath.StartsWith("\\") && !g_rootPath.StartsWith("/")) {
-                    _gameDrive = new DriveInfo(g_rootPath);
+                if (!rootPath.StartsWith("\\") && !rootPath.StartsWith("/")) {
+                    _gameDrive = new DriveInfo(rootPath);
                 }
                 else
                 {
@@ -1074,7 +1074,7 @@ public class UpdaterManager : MonoBehaviour
         pauseDownloads = false;
         List<(FileMetadata, string)> backupErrors = new List<(FileMetadata, string)>();
         List<(FileMetadata, string)> downloadErrors = new List<(FileMetadata, string)>();
-        List<FileMetadata> successfulyDownloadedFiles = new List<FileMetadata>();
+        List<FileMetadata> successfullyDownloadedFiles = new List<FileMetadata>();
         Directory.CreateDirectory(gamePath + "_old");
         if (deleteMeta != null) {
             foreach (FileMetadata fm in deleteMeta.files.Values) {
@@ -1159,18 +1159,18 @@ public class UpdaterManager : MonoBehaviour
                         continue;
                     }
                 
-                    successfulyDownloadedFiles.Add(fm);
+                    successfullyDownloadedFiles.Add(fm);
                     sizeAccumulator += (long) downloadUWR.downloadedBytes;
                 } else {
                     if (!Directory.Exists(Path.Combine(gamePath + "_old", path)))
                         Directory.CreateDirectory(Path.Combine(gamePath + "_old", path));
                 
-                    successfulyDownloadedFiles.Add(fm);
+                    successfullyDownloadedFiles.Add(fm);
                 }
             }
-            for (int i = 0; i < successfulyDownloadedFiles.Count; i++) {
-                if (meta2download.files.ContainsKey(successfulyDownloadedFiles[i].relativePath))
-                    meta2download.files.Remove(successfulyDownloadedFiles[i].relativePath);
+            for (int i = 0; i < successfullyDownloadedFiles.Count; i++) {
+                if (meta2download.files.ContainsKey(successfullyDownloadedFiles[i].relativePath))
+                    meta2download.files.Remove(successfullyDownloadedFiles[i].relativePath);
             }
             
             if (downloadErrors.Count > 0) {
@@ -1623,25 +1623,25 @@ public class UpdaterManager : MonoBehaviour
 
         if (icon && www!=null) {
             Texture2D curIcon = ((DownloadHandlerTexture)www.downloadHandler).texture;
-            Texture2D image2 = null;
+            Texture2D iconTexture = null;
             if (curIcon != null) {
-                image2 = new Texture2D(curIcon.width, curIcon.height, curIcon.format, true);
-                image2.LoadImage(www.downloadHandler.data);
+                iconTexture = new Texture2D(curIcon.width, curIcon.height, curIcon.format, true);
+                iconTexture.LoadImage(www.downloadHandler.data);
             }
-            if (image2 != null) {
-                iconImage.sprite = Sprite.Create(image2, new Rect(0, 0, image2.width, image2.height), ((RectTransform) iconImage.transform).pivot);
+            if (iconTexture != null) {
+                iconImage.sprite = Sprite.Create(iconTexture, new Rect(0, 0, iconTexture.width, iconTexture.height), ((RectTransform) iconImage.transform).pivot);
             }
         }
 
         if (title && www2!=null) {
             Texture2D curTitle = ((DownloadHandlerTexture)www2.downloadHandler).texture;
-            Texture2D image = null;
+            Texture2D titleTexture = null;
             if (curTitle != null) {
-                image = new Texture2D(curTitle.width, curTitle.height, curTitle.format, true);
-                image.LoadImage(www2.downloadHandler.data);
+                titleTexture = new Texture2D(curTitle.width, curTitle.height, curTitle.format, true);
+                titleTexture.LoadImage(www2.downloadHandler.data);
             }
-            if (image != null) {
-                titleImage.sprite = Sprite.Create(image, new Rect(0, 0, image.width, image.height), ((RectTransform) titleImage.transform).pivot);
+            if (titleTexture != null) {
+                titleImage.sprite = Sprite.Create(titleTexture, new Rect(0, 0, titleTexture.width, titleTexture.height), ((RectTransform) titleImage.transform).pivot);
             }
         }
     }

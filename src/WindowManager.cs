@@ -197,7 +197,7 @@ public class WindowManager: MonoBehaviour
 		if (!ums.Contains(um))
 		{
 			ums.Add(um);
-			um.updateStateCallback.AddListener((_) => RefreshRunInBackground(_));
+			um.updateStateCallback.AddListener(s => RefreshRunInBackground(s));
 			um.gameChangedCallback.AddListener(() => UpdateTaskBar());
 			um.updateStateCallback.AddListener(s => { if (s != UpdaterManager.State.Installing) UpdateTaskBar(); });
 			um.updateDownloadDataCallback.AddListener(() => UpdateTaskBar());
@@ -261,7 +261,7 @@ public class WindowManager: MonoBehaviour
 
 	#endregion
 
-	#region void SecretKeyCombinations()
+	#region private void CheckKeySequences()
 
 	int logPos = 0;
 	int logPos2 = 0;
