@@ -104,8 +104,12 @@ public class Harness : IDisposable
             if (body != null) c.Response.ContentLength64 = body.Length;
             if (body != null && c.Request.HttpMethod != "HEAD")
             {
+                // A held answer sends its first byte at once and the rest after the delay
+                int first = delay > 0 ? Math.Min(1, body.Length) : 0;
+                c.Response.OutputStream.Write(body, 0, first);
+                c.Response.OutputStream.Flush();
                 Thread.Sleep(delay);
-                c.Response.OutputStream.Write(body, 0, body.Length);
+                c.Response.OutputStream.Write(body, first, body.Length - first);
             }
             c.Response.Close();
         }

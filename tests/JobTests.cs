@@ -220,7 +220,7 @@ public class JobTests
         InstallFilesBuildThenOfferUpdate(h);
         h.delays["/lc2/LC/level.bin"] = 3000;
         h.Click("UpdateButton");
-        h.Until(() => h.Updater.downloadUWR != null && !h.Updater.downloadUWR.isDone, what: "download running");
+        h.Until(() => h.Updater.downloadUWR != null && !h.Updater.downloadUWR.isDone && h.Updater.downloadUWR.downloadedBytes > 0, what: "download running");
         h.StopServer();
         h.Until(() => h.Updater.state == UpdaterManager.State.NoConnexion, what: "connexion lost");
         Assert.Equal("level v1", File.ReadAllText(Path.Combine(h.GamePath("LyokoConquerors"), "LC", "level.bin")));
