@@ -27,6 +27,7 @@ namespace UnityEngine.Networking
         volatile bool done;
         long received, expected = -1;
         readonly CancellationTokenSource cancel = new CancellationTokenSource();
+        Task sending;
         Dictionary<string, string> headers;
 
         public bool isDone => done;
@@ -48,7 +49,7 @@ namespace UnityEngine.Networking
 
         public UnityWebRequestAsyncOperation SendWebRequest()
         {
-            Task.Run(Send);
+            sending = Task.Run(Send);
             return new UnityWebRequestAsyncOperation();
         }
 
@@ -56,6 +57,8 @@ namespace UnityEngine.Networking
         {
             if (done) return;
             cancel.Cancel();
+            // The transfer has stopped and its file is closed once Abort returns
+            sending?.Wait(TimeSpan.FromSeconds(5));
         }
 
         public string GetResponseHeader(string name) => headers != null && headers.TryGetValue(name, out string v) ? v : null;
@@ -78,6 +81,7 @@ namespace UnityEngine.Networking
                     Interlocked.Exchange(ref expected, response.Content.Headers.ContentLength ?? -1);
                     if (method != kHttpVerbHEAD)
                         using (Stream body = await response.Content.ReadAsStreamAsync(cancel.Token))
+                        using (cancel.Token.Register(body.Dispose))
                             Receive(body);
                     Finish(responseCode >= 400 ? Result.ProtocolError : Result.Success, responseCode >= 400 ? "HTTP/1.1 " + responseCode + " " + response.ReasonPhrase : null);
                 }
